@@ -1,0 +1,17 @@
+using System.Numerics;
+using System.Security.Cryptography;
+
+namespace JalreTro.Core;
+
+public readonly record struct CameraFrame(
+    Vector3 Origin,
+    Vector3 Forward,
+    Vector3 Right,
+    Vector3 Up,
+    float FrustumLeft,
+    float FrustumRight,
+    float FrustumBottom,
+    float FrustumTop,
+    float NearDistance,
+    float FarDistance,
+    bool Orthographic = false);

@@ -1,0 +1,10 @@
+using System; using System.Drawing; using Grasshopper.Kernel; using Grasshopper.Kernel.Types; using JalreTro.Core; using JalreTro.Grasshopper.UI;
+namespace JalreTro.Grasshopper {
+ public sealed class MaterialSdfComponent : GH_Component {
+  public MaterialSdfComponent():base("Material SDF","Material","Assign physical material properties to a single SDF branch. Boolean operations retain the winning branch material; smooth Boolean operations interpolate it.","Fractal SDF","07 Materials"){}
+  public override Guid ComponentGuid=>new Guid("e13cd087-691f-4ba9-b22a-37b883c474cb");
+  protected override Bitmap Icon=>IconFactory.Get(ComponentIcon.Material);
+  protected override void RegisterInputParams(GH_InputParamManager p){p.AddGenericParameter("Field","F","Child SDF field",GH_ParamAccess.item);p.AddColourParameter("Color","C","Base material colour",GH_ParamAccess.item,Color.White);p.AddNumberParameter("Metallic","M","0 = dielectric; 1 = metal",GH_ParamAccess.item,0);p.AddNumberParameter("Roughness","R","0 = sharp reflection; 1 = broad reflection",GH_ParamAccess.item,.5);p.AddNumberParameter("Transmission","TR","0 = opaque; 1 = transmitting",GH_ParamAccess.item,0);p.AddNumberParameter("IOR","IOR","Index of refraction; glass is typically 1.45",GH_ParamAccess.item,1.45);}
+  protected override void RegisterOutputParams(GH_OutputParamManager p)=>p.AddGenericParameter("SDF","S","Material-bearing SDF",GH_ParamAccess.item);
+  protected override void SolveInstance(IGH_DataAccess d){object? source=null;Color c=Color.White;double m=0,r=.5,t=0,i=1.45;if(!d.GetData(0,ref source)||!d.GetData(1,ref c)||!d.GetData(2,ref m)||!d.GetData(3,ref r)||!d.GetData(4,ref t)||!d.GetData(5,ref i))return;var child=ComponentUtil.Unwrap(source);if(child is null){AddRuntimeMessage(GH_RuntimeMessageLevel.Error,"Field must be a Fractal SDF.");return;}d.SetData(0,new GH_ObjectWrapper(new MaterialNode(child,ComponentUtil.ToNumerics(c),(float)Math.Clamp(m,0,1),(float)Math.Clamp(r,.02,1),(float)Math.Clamp(t,0,1),(float)Math.Clamp(i,1,3))));}
+ }}
