@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
-public enum DifsShape { Box, Sphere, Knot, Helix, Cayley, Greek, Supershape }
+public enum DifsShape { Knot, Helix, Cayley, Greek, Supershape, Sphere, Box }
 
 public sealed class DifsLibraryNode : SdfNode
 {

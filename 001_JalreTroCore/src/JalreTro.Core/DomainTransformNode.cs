@@ -1,6 +1,6 @@
 using System.Numerics;
 namespace JalreTro.Core;
-public enum DomainTransformMode { AbsSymmetry, Mirror, Bend, Kaleidoscope, DotSymmetry, ClipBox, Offset }
+public enum DomainTransformMode { AbsSymmetry, DotSymmetry, Bend, Mirror, ClipBox, Offset, Kaleidoscope }
 public sealed class DomainTransformNode : SdfNode
 {
     public DomainTransformNode(ISdfNode child,DomainTransformMode mode,Vector3 a,Vector3 b,float strength,float secondary,int count)
@@ -38,16 +38,16 @@ public static class FormulaPresetLibrary
         preset=Math.Clamp(preset,0,Names.Length-1);
         FormulaStep[] steps = preset switch {
             0 => [new(FormulaStepKind.BoxFold,0,63,Vector3.One),new(FormulaStepKind.SphereFold,0,63,Vector3.Zero,Vector3.Zero,.5f,1),new(FormulaStepKind.Rotate,0,63,Vector3.UnitZ,Vector3.UnitY,rotation.Z,0,rotation.Y),
-                   new(FormulaStepKind.ScaleTranslate,0,63,new Vector3(.45f,.25f,.15f),Vector3.Zero,scale,1,1,1),new(FormulaStepKind.AddConstant,0,63,Vector3.One),new(FormulaStepKind.DifsBox,0,63,new Vector3(.8f),Vector3.Zero,1,.8f,.04f)],
-            1 => [new(FormulaStepKind.AbsSymmetry,0,63,new Vector3(1,1,0)),new(FormulaStepKind.Helix,0,63,Vector3.One,Vector3.Zero,MathF.Max(MathF.Abs(scale),2),rotation.X,rotation.Z),
+                   new(FormulaStepKind.ScaleOffset,0,63,new Vector3(.45f,.25f,.15f),Vector3.Zero,scale,1,1,1),new(FormulaStepKind.AddConstant,0,63,Vector3.One),new(FormulaStepKind.DifsBox,0,63,new Vector3(.8f),Vector3.Zero,1,.8f,.04f)],
+            1 => [new(FormulaStepKind.AbsSymmetry,0,63,new Vector3(1,1,0)),new(FormulaStepKind.MandelbulbPower,0,63,Vector3.One,Vector3.Zero,MathF.Max(MathF.Abs(scale),2),rotation.X,rotation.Z),
                    new(FormulaStepKind.Rotate,0,63,Vector3.UnitY,Vector3.Zero,rotation.Y),new(FormulaStepKind.DifsHelix,0,63,Vector3.Zero,Vector3.Zero,1,.75f,.08f,.42f)],
             2 => [new(FormulaStepKind.BoxFold,0,63,new Vector3(.924f,.924f,1.3f)),new(FormulaStepKind.SphereFold,0,63,Vector3.Zero,Vector3.Zero,.45f,1),new(FormulaStepKind.Rotate,0,63,Vector3.UnitZ,Vector3.UnitX,rotation.Z,0,rotation.X),
-                   new(FormulaStepKind.ScaleTranslate,0,63,new Vector3(0,0,1),Vector3.Zero,scale,1,1,.1f),new(FormulaStepKind.DifsCayley,0,63,Vector3.Zero,Vector3.Zero,1,1,1,.025f)],
+                   new(FormulaStepKind.ScaleOffset,0,63,new Vector3(0,0,1),Vector3.Zero,scale,1,1,.1f),new(FormulaStepKind.DifsCayley,0,63,Vector3.Zero,Vector3.Zero,1,1,1,.025f)],
             3 => [new(FormulaStepKind.AbsSymmetry,0,63,Vector3.One),new(FormulaStepKind.DotFold,0,63,Vector3.Normalize(new Vector3(1,-1,0))),
-                   new(FormulaStepKind.Rotate,0,63,Vector3.UnitZ,Vector3.Zero,rotation.Z,rotation.X),new(FormulaStepKind.ScaleTranslate,0,63,new Vector3(-1,-.7f,-.35f),Vector3.Zero,MathF.Max(MathF.Abs(scale),1.2f),1,1),
+                   new(FormulaStepKind.Rotate,0,63,Vector3.UnitZ,Vector3.Zero,rotation.Z,rotation.X),new(FormulaStepKind.ScaleOffset,0,63,new Vector3(-1,-.7f,-.35f),Vector3.Zero,MathF.Max(MathF.Abs(scale),1.2f),1,1),
                    new(FormulaStepKind.DifsGreek,0,63,new Vector3(0,0,.12f),Vector3.Zero,1,.7f,.07f,8)],
             _ => [new(FormulaStepKind.Rotate,0,63,Vector3.UnitY,Vector3.UnitZ,rotation.Y,0,rotation.Z),
-                   new(FormulaStepKind.ScaleTranslate,0,63,new Vector3(.12f,.08f,-.18f),Vector3.Zero,MathF.Max(MathF.Abs(scale),1.05f),1,1,.2f),new(FormulaStepKind.AddConstant,0,63,Vector3.One),new(FormulaStepKind.DifsSupershape,0,63,new Vector3(.45f,1.7f,1.7f),new Vector3(5,.65f,1.4f),1,.9f,0,7)],
+                   new(FormulaStepKind.ScaleOffset,0,63,new Vector3(.12f,.08f,-.18f),Vector3.Zero,MathF.Max(MathF.Abs(scale),1.05f),1,1,.2f),new(FormulaStepKind.AddConstant,0,63,Vector3.One),new(FormulaStepKind.DifsSupershape,0,63,new Vector3(.45f,1.7f,1.7f),new Vector3(5,.65f,1.4f),1,.9f,0,7)],
         };
         return new FormulaSequenceNode(steps,iterations,8,julia,false,1,.32f,colorA,colorB);
     }

@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
-public enum FormulaStepKind { Rotate, ScaleOffset, AbsSymmetry, BoxFold, SphereFold, DotFold, AddConstant, MandelbulbPower, DifsKnot, DifsHelix, DifsCayley, DifsGreek, DifsSupershape, DifsSphere, DifsBox }
+public enum FormulaStepKind { AbsSymmetry, DotFold, BoxFold, SphereFold, Rotate, ScaleOffset, AddConstant, MandelbulbPower, DifsKnot, DifsHelix, DifsCayley, DifsGreek, DifsSupershape, DifsSphere, DifsBox }
 public sealed record FormulaStep(FormulaStepKind Kind, int StartIteration = 0, int EndIteration = 63, Vector3 A = default, Vector3 B = default, float X = 0, float Y = 0, float Z = 0, float W = 0, bool Enabled = true)
 { public bool IsActive(int iteration) => Enabled && iteration >= Math.Max(0, StartIteration) && iteration <= Math.Max(StartIteration, EndIteration); }
 

@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
-public enum HypercomplexMode { Hypercomplex, Quaternion, SplitQuaternion, QuaternionCubic, Biquaternion }
+public enum HypercomplexMode { Hypercomplex, SplitQuaternion, QuaternionCubic, Quaternion, Biquaternion }
 
 public sealed class HypercomplexJuliaNode : SdfNode
 {

@@ -2,6 +2,13 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
+public interface ISdfNode
+{
+    string Name { get; }
+
+    SdfSample Evaluate(Vector3 point);
+}
+
 public abstract class SdfNode : ISdfNode
 {
     public abstract string Name { get; }

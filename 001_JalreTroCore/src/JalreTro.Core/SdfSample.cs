@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
-public readonly record struct SdfSample(
+public record struct SdfSample(
     float Distance,
     Vector3 Albedo,
     Vector4 Trap,

@@ -3,6 +3,8 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
+public enum FusionMode{Add,Subtract,Multiply,Divide,AbsoluteDifference,Minimum,Maximum}
+
 public sealed class FieldFusionNode:SdfNode{
     FusionMode _mode;
     public FieldFusionNode(ISdfNode a,ISdfNode b,FusionMode mode,float strength=1,float safety=.65f){_mode=mode;A=a;B=b;Mode=_mode;Strength=strength;Safety=Math.Clamp(MathF.Abs(safety),.05f,1);}

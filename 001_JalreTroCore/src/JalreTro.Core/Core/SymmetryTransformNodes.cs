@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Numerics;
 
 namespace JalreTro.Core;
+public enum BooleanMode{Union,Intersection,Difference,SmoothUnion,SmoothIntersection,SmoothDifference}
 public sealed class BooleanNode:SdfNode{
  BooleanMode _mode; readonly IReadOnlyList<ISdfNode>_children; readonly float _k;
  public BooleanNode(IReadOnlyList<ISdfNode>children,BooleanMode mode,float smoothness=.2f){_mode=mode;if(children.Count<=0)throw new ArgumentException("At least one child is required.");_children=children;_k=MathF.Max(smoothness,1e-6f);Mode=_mode;}

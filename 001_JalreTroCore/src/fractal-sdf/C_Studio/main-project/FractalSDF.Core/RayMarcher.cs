@@ -2,6 +2,8 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
+public enum ColorMode { Material, Normal, Position, OrbitTrap, StepBands }
+
 public sealed record RayMarchSettings(
     int Width = 480,
     int Height = 270,
