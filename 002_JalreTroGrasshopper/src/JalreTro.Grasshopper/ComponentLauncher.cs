@@ -3,7 +3,7 @@ using System.Drawing.Drawing2D;
 using Grasshopper.Kernel;
 using JalreTro.Core;
 
-namespace JalreTro.Grasshopper;
+namespace JalreTro.Grasshopper.UI;
 
 public enum ComponentIcon
 {

@@ -31,6 +31,17 @@ public sealed class RayMarchDisplayComponent : GH_Component
     public override Guid ComponentGuid => new("75862795-7cc4-44ff-932e-99aa64dd9289");
     protected override Bitmap Icon => IconFactory.Get(ComponentIcon.RayMarchDisplay);
 
+    protected override void RegisterInputParams(GH_InputParamManager p)
+    {
+        p.AddIntegerParameter("Color Mode", "CM", "0 Material, 1 Normal, 2 Position, 3 Orbit trap, 4 Step bands", GH_ParamAccess.item, 0);
+        p.AddColourParameter("Gradient Colors", "G", "Optional 2 to 8 colour remap palette", GH_ParamAccess.list);
+        p.AddNumberParameter("Metallic", "M", "Fallback metallic", GH_ParamAccess.item, 0);
+        p.AddNumberParameter("Roughness", "R", "Fallback roughness", GH_ParamAccess.item, .5);
+        p.AddNumberParameter("Transmission", "TR", "Fallback transmission", GH_ParamAccess.item, 0);
+        p.AddNumberParameter("IOR", "IOR", "Fallback index of refraction", GH_ParamAccess.item, 1.45);
+        p[1].Optional = true;
+    }
+
     protected override void RegisterOutputParams(GH_OutputParamManager p) =>
         p.AddGenericParameter("Display", "D", "Connect to Ray March D", GH_ParamAccess.item);
 

@@ -26,6 +26,23 @@ public sealed class RayMarchPreviewComponent : GH_Component
     public override bool IsPreviewCapable => true;
     public override BoundingBox ClippingBox => _clippingBox;
 
+    protected override void RegisterInputParams(GH_InputParamManager p)
+    {
+        p.AddGenericParameter("Field", "F", "SDF field", GH_ParamAccess.item);
+        p.AddBooleanParameter("Enabled", "E", "Show the preview", GH_ParamAccess.item, true);
+        p.AddIntegerParameter("Iterations", "I", "Maximum ray steps", GH_ParamAccess.item, 128);
+        p.AddNumberParameter("Cone Ratio", "CR", "Conservative march-distance multiplier (step scale)", GH_ParamAccess.item, 0.65);
+        p.AddIntegerParameter("Quality", "Q", "Render width in pixels", GH_ParamAccess.item, 480);
+        p.AddBooleanParameter("Transparent Background", "T", "Show the Rhino viewport behind the field", GH_ParamAccess.item, true);
+        p.AddBooleanParameter("Use GPU", "GPU", "Use OpenCL GPU renderer when supported", GH_ParamAccess.item, true);
+        p.AddPointParameter("Center", "C", "Preview focus center", GH_ParamAccess.item, Point3d.Origin);
+        p.AddNumberParameter("Radius", "R", "Preview focus radius; 0 derives the bounds from the SDF", GH_ParamAccess.item, 0.0);
+        p.AddGenericParameter("Lighting", "L", "One-wire Ray March Lighting component", GH_ParamAccess.item);
+        p.AddGenericParameter("Display", "D", "Optional one-wire Ray March Display component", GH_ParamAccess.item);
+        p[9].Optional = true;
+        p[10].Optional = true;
+    }
+
     protected override void RegisterOutputParams(GH_OutputParamManager p)
         => p.AddTextParameter("Status", "S", "Preview state", GH_ParamAccess.item);
 

@@ -10,6 +10,17 @@ internal sealed class RhinoGeometryFoldNode : SdfNode
     private readonly FoldIterationTransform _transform;
     public RhinoGeometryFoldNode(ISdfNode child,GeometryBase geometry,int iterations,bool reverse,Vector3 center,FoldIterationTransform transform){_child=child;_geometry=geometry;_reverse=reverse;_center=center;_iterations=Math.Clamp(iterations,1,32);_transform=transform==default?FoldIterationTransform.Default:transform;}
     public override string Name=>"GeometryFold("+_child.Name+")";
+    public override SdfSample Evaluate(Vector3 p)
+    {
+        float scale=1;
+        for(int i=0;i<_iterations;i++)
+        {
+            if(ClosestFrame(p.ToRhino(),out var origin,out var normal)){var n=normal.ToNumerics();float d=Vector3.Dot(p-origin.ToNumerics(),n);if(_reverse?d<0:d>0)p-=2*d*n;}
+            p=_transform.Apply(p-_center,i,out float s)+_center;scale*=s;
+        }
+        var sample=_child.Evaluate(p);
+        return sample with{Distance=sample.Distance/MathF.Max(scale,1e-8f)};
+    }
     private bool ClosestFrame(Point3d point,out Point3d origin,out Vector3d normal)
     {
         origin=Point3d.Unset;normal=Vector3d.Unset;

@@ -245,15 +245,15 @@ internal sealed class PreviewConduit : DisplayConduit
         RayMarchSettings settings = new RayMarchSettings(width, height, steps, maxDistance, 0.001f) with
         {
             StepScale = preview.StepScale,
-            Light = preview.Light, LightColor = preview.LightColor,
+            LightDirection = preview.Light, LightColor = preview.LightColor,
             LightIntensity = preview.LightIntensity, Specular = preview.Specular,
             Metallic = preview.Metallic, Roughness = preview.Roughness,
             EnvironmentColor = preview.EnvironmentColor, EnvironmentIntensity = preview.EnvironmentIntensity,
             ReflectionBounces = preview.ReflectionBounces, Transmission = preview.Transmission,
-            Ior = preview.Ior, ColorMode = preview.ColorMode, Ao = preview.Ao,
-            AoRadius = preview.AoRadius, Fog = preview.Fog, FogColor = preview.FogColor,
-            VolumeStep = preview.VolumeStep,
-            Transparent = preview.Transparent, GradientColors = preview.GradientColors};
+            Ior = preview.Ior, ColorMode = preview.ColorMode, AmbientOcclusion = preview.Ao,
+            AmbientOcclusionRadius = preview.AoRadius, FogDensity = preview.Fog, FogColor = preview.FogColor,
+            VolumeStepSize = preview.VolumeStep,
+            TransparentBackground = preview.Transparent, GradientColors = preview.GradientColors};
         string gpuReason = "GPU disabled";
         if (preview.UseGpu && OpenClRayMarcher.TryRender(node, camera, settings, token, out byte[] pixels, out gpuReason))
             return new RenderFrameResult(pixels, width, height, gpuReason);

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 
-namespace JalreTro.Grasshopper;
+namespace JalreTro.Grasshopper.UI;
 
 internal static class IconFactory
 {

@@ -103,9 +103,8 @@ public static class RayMarcher
     private static Vector4 RenderPixel(ISdfNode scene, Vector3 origin, Vector3 direction, RayMarchSettings settings)
     {
         var hit = March(scene, origin, direction, settings, settings.MaxDistance);
-        Vector3 color = hit.Found ? Shade(scene, origin, direction, hit, settings, Math.Clamp(settings.ReflectionBounces, 0, 4)) : Background(direction, settings);
+        Vector3 color = hit.Found ? Radiance(scene, origin, direction, hit, settings) : Background(direction, settings);
         float alpha = hit.Found || !settings.TransparentBackground ? 1 : 0;
-        if (hit.Found) color = Fog(color, hit.T, settings);
         if (hit.DensityT >= 0)
         {
             var (light, transmittance) = IntegrateVolume(scene, origin, direction, hit.DensityT, hit.Found ? hit.T : float.MaxValue, settings);
@@ -113,6 +112,39 @@ public static class RayMarcher
             if (!hit.Found && settings.TransparentBackground) alpha = 1 - transmittance;
         }
         return new Vector4(color, alpha);
+    }
+
+    private readonly record struct Surface(Vector3 Position, Vector3 Normal, Vector3 Albedo, float Metallic, float Roughness, float Transmission, float Ior);
+
+    /// <summary>Follows the reflection path for ReflectionBounces: each surface adds its direct light (and what shows through it
+    /// when it transmits), weighted by the reflectance of the surfaces before it.</summary>
+    private static Vector3 Radiance(ISdfNode scene, Vector3 origin, Vector3 direction, Hit hit, RayMarchSettings settings)
+    {
+        int bounces = Math.Clamp(settings.ReflectionBounces, 0, 4);
+        float eps = MathF.Max(settings.HitEpsilon, 1e-4f);
+        Vector3 color = Vector3.Zero, weight = Vector3.One;
+        for (int bounce = 0; ; bounce++)
+        {
+            if (!hit.Found) { color += weight * Background(direction, settings); break; }
+            var surface = SurfaceAt(scene, origin, direction, hit, settings);
+            var local = Direct(scene, surface, direction, settings);
+            if (surface.Transmission > 0 && bounce < bounces)
+            {
+                var refracted = Refract(direction, surface.Normal, 1 / surface.Ior);
+                var exit = Exit(scene, surface.Position - surface.Normal * eps * 4, refracted, settings);
+                var behindHit = March(scene, exit, refracted, settings, settings.MaxDistance);
+                var behind = behindHit.Found ? Fog(Direct(scene, SurfaceAt(scene, exit, refracted, behindHit, settings), refracted, settings), behindHit.T, settings) : Background(refracted, settings);
+                local = Vector3.Lerp(local, behind * Vector3.Lerp(Vector3.One, surface.Albedo, .5f), surface.Transmission);
+            }
+            color += weight * Fog(local, hit.T, settings);
+            if (bounce >= bounces) break;
+            float fresnel = .04f + .96f * MathF.Pow(1 - MathF.Max(Vector3.Dot(surface.Normal, -direction), 0), 5);
+            weight *= Vector3.Lerp(new Vector3(fresnel), Vector3.Lerp(new Vector3(.04f), surface.Albedo, surface.Metallic), surface.Metallic) * (1 - surface.Roughness);
+            origin = surface.Position + surface.Normal * eps * 4;
+            direction = Vector3.Reflect(direction, surface.Normal);
+            hit = March(scene, origin, direction, settings, settings.MaxDistance);
+        }
+        return color;
     }
 
     private static Vector3 Background(Vector3 direction, RayMarchSettings settings)
@@ -156,48 +188,33 @@ public static class RayMarcher
     private static Vector3 Cosine(float t)
         => new(.5f + .5f * MathF.Cos(MathF.Tau * t), .5f + .5f * MathF.Cos(MathF.Tau * (t + .33f)), .5f + .5f * MathF.Cos(MathF.Tau * (t + .67f)));
 
-    private static Vector3 Shade(ISdfNode scene, Vector3 origin, Vector3 direction, Hit hit, RayMarchSettings settings, int bounces)
+    private static Surface SurfaceAt(ISdfNode scene, Vector3 origin, Vector3 direction, Hit hit, RayMarchSettings settings)
     {
         var p = origin + direction * hit.T;
-        float eps = MathF.Max(settings.HitEpsilon, 1e-4f);
-        var n = Normal(scene, p, eps);
+        var n = Normal(scene, p, MathF.Max(settings.HitEpsilon, 1e-4f));
         var sample = hit.Sample;
-        var albedo = BaseColor(sample, p, n, hit.Steps, settings);
-        float metallic = Math.Clamp(sample.Metallic >= 0 ? sample.Metallic : settings.Metallic, 0, 1);
-        float roughness = Math.Clamp(sample.Roughness >= 0 ? sample.Roughness : settings.Roughness, .02f, 1);
-        float transmission = Math.Clamp(sample.Transmission >= 0 ? sample.Transmission : settings.Transmission, 0, 1);
-        float ior = Math.Clamp(sample.Ior >= 0 ? sample.Ior : settings.Ior, 1, 3);
+        return new Surface(p, n, BaseColor(sample, p, n, hit.Steps, settings),
+            Math.Clamp(sample.Metallic >= 0 ? sample.Metallic : settings.Metallic, 0, 1),
+            Math.Clamp(sample.Roughness >= 0 ? sample.Roughness : settings.Roughness, .02f, 1),
+            Math.Clamp(sample.Transmission >= 0 ? sample.Transmission : settings.Transmission, 0, 1),
+            Math.Clamp(sample.Ior >= 0 ? sample.Ior : settings.Ior, 1, 3));
+    }
+
+    /// <summary>Diffuse and specular light with soft shadows, plus the environment with ambient occlusion.</summary>
+    private static Vector3 Direct(ISdfNode scene, Surface surface, Vector3 direction, RayMarchSettings settings)
+    {
+        var (p, n) = (surface.Position, surface.Normal);
+        float eps = MathF.Max(settings.HitEpsilon, 1e-4f);
         var toLight = -Vector3.Normalize(settings.LightDirection ?? DefaultLight);
         var light = (settings.LightColor ?? Vector3.One) * Math.Clamp(settings.LightIntensity, 0, 20);
         var environment = (settings.EnvironmentColor ?? DefaultEnvironment) * Math.Clamp(settings.EnvironmentIntensity, 0, 20);
-        var start = p + n * eps * 4;
-        float shadow = settings.EnableShadows ? SoftShadow(scene, start, toLight, settings) : 1;
+        float shadow = settings.EnableShadows ? SoftShadow(scene, p + n * eps * 4, toLight, settings) : 1;
         float occlusion = settings.EnableAmbientOcclusion ? 1 - Math.Clamp(settings.AmbientOcclusion, 0, 1) * (1 - AmbientOcclusion(scene, p, n, settings.AmbientOcclusionRadius)) : 1;
         float diffuse = MathF.Max(Vector3.Dot(n, toLight), 0);
         var half = Vector3.Normalize(toLight - direction);
-        float specular = Math.Clamp(settings.Specular, 0, 1) * MathF.Pow(MathF.Max(Vector3.Dot(n, half), 0), 2 / (roughness * roughness) + 2) * diffuse;
-        var f0 = Vector3.Lerp(new Vector3(.04f), albedo, metallic);
-        var color = albedo * (1 - metallic) * (light * diffuse * shadow + environment * occlusion) + f0 * light * specular * shadow;
-        if (bounces > 0)
-        {
-            var reflected = Vector3.Reflect(direction, n);
-            float fresnel = .04f + .96f * MathF.Pow(1 - MathF.Max(Vector3.Dot(n, -direction), 0), 5);
-            var weight = Vector3.Lerp(new Vector3(fresnel), f0, metallic) * (1 - roughness);
-            color += weight * Trace(scene, start, reflected, settings, bounces - 1);
-            if (transmission > 0)
-            {
-                var refracted = Refract(direction, n, 1 / ior);
-                var behind = Trace(scene, Exit(scene, p - n * eps * 4, refracted, settings), refracted, settings, bounces - 1);
-                color = Vector3.Lerp(color, behind * Vector3.Lerp(Vector3.One, albedo, .5f), transmission);
-            }
-        }
-        return color;
-    }
-
-    private static Vector3 Trace(ISdfNode scene, Vector3 origin, Vector3 direction, RayMarchSettings settings, int bounces)
-    {
-        var hit = March(scene, origin, direction, settings, settings.MaxDistance);
-        return hit.Found ? Fog(Shade(scene, origin, direction, hit, settings, bounces), hit.T, settings) : Background(direction, settings);
+        float specular = Math.Clamp(settings.Specular, 0, 1) * MathF.Pow(MathF.Max(Vector3.Dot(n, half), 0), 2 / (surface.Roughness * surface.Roughness) + 2) * diffuse;
+        var f0 = Vector3.Lerp(new Vector3(.04f), surface.Albedo, surface.Metallic);
+        return surface.Albedo * (1 - surface.Metallic) * (light * diffuse * shadow + environment * occlusion) + f0 * light * specular * shadow;
     }
 
     /// <summary>Walks a refracted ray through the inside of the solid to where it leaves it.</summary>
