@@ -79,8 +79,8 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
         : base(name, nickname, description, category, subCategory)
     {
         Params = new GH_ComponentParamServer();
-        RegisterInputParams(new GH_InputParamManager(Params));
-        RegisterOutputParams(new GH_OutputParamManager(Params));
+        RegisterInputParams(new GH_InputParamManager(this));
+        RegisterOutputParams(new GH_OutputParamManager(this));
     }
     public GH_ComponentParamServer Params { get; }
     public virtual bool IsPreviewCapable => false;
@@ -189,7 +189,7 @@ public abstract class GH_ParamManager
 
 public sealed class GH_InputParamManager : GH_ParamManager
 {
-    internal GH_InputParamManager(GH_ComponentParamServer server) : base(server.Input) { }
+    public GH_InputParamManager(GH_Component component) : base(component.Params.Input) { }
     public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, true, []);
     public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
@@ -214,7 +214,7 @@ public sealed class GH_InputParamManager : GH_ParamManager
 
 public sealed class GH_OutputParamManager : GH_ParamManager
 {
-    internal GH_OutputParamManager(GH_ComponentParamServer server) : base(server.Output) { }
+    public GH_OutputParamManager(GH_Component component) : base(component.Params.Output) { }
     public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, true, []);
     public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);

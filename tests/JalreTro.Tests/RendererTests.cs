@@ -47,8 +47,9 @@ public class RendererTests
         Assert.True(material[(20 * 40 + 20) * 4 + 2] > 3 * material[(20 * 40 + 20) * 4 + 1]);
         foreach (var mode in new[] { ColorMode.Normal, ColorMode.Position, ColorMode.OrbitTrap, ColorMode.StepBands })
             Assert.NotEqual(material, RayMarcher.Render(red, Camera, Small with { ColorMode = mode }));
-        var gradient = RayMarcher.Render(red, Camera, Small with { GradientColors = [Vector3.UnitY, Vector3.UnitZ] });
-        Assert.True(gradient[(20 * 40 + 20) * 4 + 1] > gradient[(20 * 40 + 20) * 4 + 2]);
+        Assert.Equal(material, RayMarcher.Render(red, Camera, Small with { GradientColors = [Vector3.UnitY, Vector3.UnitZ] }));
+        var gradient = RayMarcher.Render(red, Camera, Small with { ColorMode = ColorMode.Normal, GradientColors = [Vector3.UnitY, Vector3.UnitY * .5f] });
+        Assert.True(gradient[(20 * 40 + 20) * 4 + 1] > 3 * gradient[(20 * 40 + 20) * 4 + 2]);
         var metal = RayMarcher.Render(new MaterialNode(new SphereNode(.5f, Grey), Vector3.UnitX, 1, .1f), Camera, Small with { ReflectionBounces = 1 });
         Assert.NotEqual(RayMarcher.Render(new MaterialNode(new SphereNode(.5f, Grey), Vector3.UnitX), Camera, Small with { ReflectionBounces = 1 }), metal);
     }

@@ -760,7 +760,7 @@ float3 cosine_palette(float t) { return (float3)(0.5f + 0.5f * cos(6.2831855f * 
 float3 base_color(Sample s, float3 p, float3 n, int steps, const RS* rs)
 {
     float3 color = rs->colorMode == 1 ? n * 0.5f + (float3)(0.5f) : rs->colorMode == 2 ? clamp(p * 0.5f + (float3)(0.5f), 0.0f, 1.0f) : rs->colorMode == 3 ? cosine_palette(clamp(s.trap.w, 0.0f, 4.0f) * 0.25f) : rs->colorMode == 4 ? cosine_palette(steps / (float)max(rs->maxSteps, 1) * 4.0f) : s.albedo;
-    if (rs->gradientCount < 2) return color;
+    if (rs->gradientCount < 2 || rs->colorMode == 0) return color;
     int count = min(rs->gradientCount, 8);
     float value = clamp(dot(color, (float3)(0.299f, 0.587f, 0.114f)), 0.0f, 1.0f) * (count - 1);
     int index = min((int)value, count - 2);

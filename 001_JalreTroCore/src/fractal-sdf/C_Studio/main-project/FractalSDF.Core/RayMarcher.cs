@@ -166,7 +166,7 @@ public static class RayMarcher
         return n.LengthSquared() < 1e-20f ? Vector3.UnitZ : Vector3.Normalize(n);
     }
 
-    /// <summary>The colour a ColorMode gives, remapped through the gradient when it has 2 to 8 colours.</summary>
+    /// <summary>The colour a ColorMode gives; other modes than Material are remapped through the gradient when it has 2 to 8 colours.</summary>
     private static Vector3 BaseColor(SdfSample sample, Vector3 p, Vector3 n, int steps, RayMarchSettings settings)
     {
         var color = settings.ColorMode switch
@@ -178,7 +178,7 @@ public static class RayMarcher
             _ => sample.Albedo,
         };
         var gradient = settings.GradientColors;
-        if (gradient is not { Length: >= 2 }) return color;
+        if (gradient is not { Length: >= 2 } || settings.ColorMode == ColorMode.Material) return color;
         int count = Math.Min(gradient.Length, 8);
         float value = Math.Clamp(Vector3.Dot(color, new Vector3(.299f, .587f, .114f)), 0, 1) * (count - 1);
         int index = Math.Min((int)value, count - 2);
