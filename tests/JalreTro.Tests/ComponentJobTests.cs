@@ -203,4 +203,133 @@ public class ComponentJobTests
         for (int mode = 0; mode < 7; mode++) Assert.Equal(described[mode], Assert.IsType<DomainTransformNode>(Output(transforms[mode])).Mode.ToString());
         Assert.Equal(Distance(box, .5f, 0, 0) - .25f, Distance(transforms[5], .5f, 0, 0), 5);
     }
+
+    static Mesh Cube(double size = 1)
+    {
+        var mesh = new Mesh();
+        for (int i = 0; i < 8; i++) mesh.Vertices.Add((i & 4) == 0 ? -size : size, (i & 2) == 0 ? -size : size, (i & 1) == 0 ? -size : size);
+        foreach (var (a, b, c, d) in new[] { (0, 1, 3, 2), (4, 6, 7, 5), (0, 4, 5, 1), (2, 3, 7, 6), (0, 2, 6, 4), (1, 5, 7, 3) })
+        {
+            mesh.Faces.AddFace(a, b, c);
+            mesh.Faces.AddFace(a, c, d);
+        }
+        return mesh;
+    }
+
+    [Fact]
+    public void FoldsMirrorTheFieldAndApplyTheLayerTransform()
+    {
+        var definition = new Definition();
+        var blob = definition.Add<CapsuleComponent>(new Point3d(.5, 0, 0), new Point3d(.5, 0, .01), .3);
+        var boxFold = definition.Add<BoxFoldComponent>(blob);
+        var doubled = definition.Add<BoxFoldComponent>(blob, null, null, null, null, null, null, null, 2.0);
+        var sphereFold = definition.Add<SphereFoldComponent>(blob);
+        var planeFold = definition.Add<PlaneFoldComponent>(blob, null, new object[] { new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis) });
+        var boundary = definition.Add<SdfBoundaryFoldComponent>(blob, definition.Add<BoxComponent>());
+        var unbounded = definition.Add<SdfBoundaryFoldComponent>(blob, definition.Add<BoxComponent>(), null, false);
+        var geometry = definition.Add<GeometryFoldComponent>(blob, null, Cube());
+        definition.Solve();
+        Assert.True(Distance(boxFold, 1.5f, 0, 0) < 0 && Distance(boxFold, .5f, 0, 0) < 0);
+        Assert.True(Distance(doubled, .25f, 0, 0) < 0 && Distance(doubled, .5f, 0, 0) > 0);
+        Assert.True(Distance(sphereFold, .125f, 0, 0) < 0);
+        Assert.True(Distance(planeFold, -.5f, 0, 0) < 0);
+        Assert.True(Distance(boundary, 1.5f, 0, 0) > 0 && Distance(unbounded, 1.5f, 0, 0) < 0);
+        Assert.True(Distance(geometry, 1.5f, 0, 0) < 0);
+        Assert.Equal(["GPU Exact Hull: 6 planes · auto-inward"], geometry.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
+    }
+
+    [Fact]
+    public void FoldInputsAreReadByIndexAndGeometryFoldReportsItsHull()
+    {
+        var definition = new Definition();
+        var field = definition.Add<BoxComponent>();
+        var box = definition.Add<BoxFoldComponent>(field, null, null, null, null, null, null, null, null, null, null, null, true);
+        var sphere = definition.Add<SphereFoldComponent>(field, null, null, null, null, null, null, null, null, null, null, null, null, true);
+        var plane = definition.Add<PlaneFoldComponent>(field, null, new object[] { Plane.WorldXY }, null, null, null, null, null, null, null, null, null, true, 5);
+        var cube = definition.Add<GeometryFoldComponent>(field, null, Cube(), null, null, null, null, null, null, null, null, null, null, true, 3, 4);
+        var exterior = definition.Add<GeometryFoldComponent>(field, null, new Surface(Cube()), true);
+        var open = definition.Add<GeometryFoldComponent>(field, null, new Brep(Cube().DuplicateMesh(), new Mesh()));
+        var sheet = new Mesh();
+        foreach (var (x, y) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }) sheet.Vertices.Add(x, y, 0);
+        sheet.Faces.AddFace(0, 1, 2);
+        var openSheet = definition.Add<GeometryFoldComponent>(field, null, sheet);
+        var empty = definition.Add<GeometryFoldComponent>(field, null, new Mesh());
+        definition.Solve();
+        Assert.True(Assert.IsType<BoxFoldNode>(Output(box)).Contain && Assert.IsType<SphereFoldNode>(Output(sphere)).Contain);
+        var planeNode = Assert.IsType<MultiPlaneFoldNode>(Output(plane));
+        Assert.True(planeNode.Contain && planeNode.ResolvePasses == 5);
+        var cubeNode = Assert.IsType<MultiPlaneFoldNode>(Output(cube));
+        Assert.True(cubeNode.Contain && cubeNode.ResolvePasses == 3 && cubeNode.Planes.Count == 4);
+        Assert.Equal(["GPU Reduced Hull: 4/6 planes · auto-inward"], cube.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+        Assert.Equal(["GPU Exact Hull: 6 planes · exterior"], exterior.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
+        Assert.Equal(["GPU Exact Hull: 6 planes · auto-inward"], open.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
+        Assert.Equal(["GPU Exact Hull: 1 planes · open/original"], openSheet.RuntimeMessages(GH_RuntimeMessageLevel.Remark));
+        Assert.Contains("renderable faces", Errors(empty));
+        definition.Solve();
+        Assert.Equal(["GPU Reduced Hull: 4/6 planes · auto-inward · cached"], cube.RuntimeMessages(GH_RuntimeMessageLevel.Warning));
+    }
+
+    [Fact]
+    public void RhinoGeometryFoldsAcrossTheNearestFaceOfTheGeometry()
+    {
+        var child = new TransformNode(new SphereNode(.3f, Vector3.One), Matrix4x4.CreateTranslation(0, 0, -.5f));
+        var sheet = new Mesh();
+        foreach (var (x, y) in new[] { (-2, -2), (2, -2), (2, 2), (-2, 2) }) sheet.Vertices.Add(x, y, 0);
+        sheet.Faces.AddFace(0, 1, 2);
+        sheet.Faces.AddFace(0, 2, 3);
+        var folded = new RhinoGeometryFoldNode(child, sheet, 1, false, Vector3.Zero, default);
+        var reversed = new RhinoGeometryFoldNode(child, new Surface(sheet), 1, true, Vector3.Zero, default);
+        Assert.Equal(-.3f, folded.Evaluate(new Vector3(0, 0, .5f)).Distance, 4);
+        Assert.Equal(-.3f, folded.Evaluate(new Vector3(0, 0, -.5f)).Distance, 4);
+        Assert.Equal(.7f, reversed.Evaluate(new Vector3(0, 0, .5f)).Distance, 4);
+        Assert.False(GpuSceneCompiler.TryCompile(folded, out _, out string reason));
+        Assert.Contains("RhinoGeometryFoldNode", reason);
+    }
+
+    [Fact]
+    public void MaterialsSetColourMaterialChannelsAndDensity()
+    {
+        var definition = new Definition();
+        var box = definition.Add<BoxComponent>();
+        var red = definition.Add<ColorSdfComponent>(box, Color.Red);
+        var metal = definition.Add<MaterialSdfComponent>(box, Color.Gold, .8, .2, .1, 1.6);
+        var procedural = definition.Add<ProceduralMaterialSdfComponent>(box, 0, Color.Black, Color.White, new Vector3d(0, 0, 1), 1.0, null, null, null, null, 1.0);
+        var ramp = definition.Add<MaterialRampSdfComponent>(box, 0, new Vector3d(0, 0, 1), 1.0, new object[] { Color.Red, Color.Blue }, new object[] { 0.0, 1.0 });
+        var palette = definition.Add<PaletteSdfComponent>(box, null, null, null, Color.Black, Color.White);
+        var cloud = definition.Add<VolumeSdfComponent>(box);
+        var lighting = definition.Add<RayMarchShadingComponent>(null, null, 3.0);
+        definition.Solve();
+        Assert.Equal(Vector3.UnitX, Field(red).Evaluate(Vector3.Zero).Albedo);
+        var sample = Field(metal).Evaluate(Vector3.Zero);
+        Assert.Equal((.8f, .2f, .1f, 1.6f), (sample.Metallic, sample.Roughness, sample.Transmission, sample.Ior));
+        var low = Field(procedural).Evaluate(new Vector3(0, 0, -1));
+        var high = Field(procedural).Evaluate(new Vector3(0, 0, 1));
+        Assert.Equal((Vector3.Zero, 0f), (low.Albedo, low.Metallic));
+        Assert.Equal((Vector3.One, 1f), (high.Albedo, high.Metallic));
+        Assert.Equal((Vector3.UnitX, 0f), (Field(ramp).Evaluate(new Vector3(0, 0, -1)).Albedo, Field(ramp).Evaluate(new Vector3(0, 0, -1)).Metallic));
+        Assert.Equal((Vector3.UnitZ, 1f), (Field(ramp).Evaluate(new Vector3(0, 0, 1)).Albedo, Field(ramp).Evaluate(new Vector3(0, 0, 1)).Metallic));
+        var grey = Field(palette).Evaluate(new Vector3(.2f, .3f, .1f)).Albedo;
+        Assert.True(grey.X == grey.Z && grey.X is >= 0 and <= 1);
+        var density = Enumerable.Range(0, 8).Select(i => Field(cloud).Evaluate(new Vector3(i * .1f, .2f, -.1f))).ToArray();
+        Assert.True(density.Any(s => s.Density > 0) && density.All(s => s.SurfaceWeight == 0));
+        Assert.Equal(3f, Assert.IsType<RayMarchShading>(Output(lighting)).LightIntensity);
+    }
+
+    [Fact]
+    public void MeshSdfPutsAMeshOnTheSurfaceAndRejectsAnInvalidBox()
+    {
+        var definition = new Definition();
+        var box = definition.Add<BoxComponent>(new Vector3d(1, .8, .6));
+        var mesher = definition.Add<MeshSdfComponent>(box, null, 24);
+        var flat = definition.Add<MeshSdfComponent>(box, new Box(Plane.WorldXY, new Interval(-2, 2), new Interval(-2, 2), new Interval(0, 0)));
+        definition.Solve();
+        var mesh = Assert.IsType<Mesh>(Output(mesher));
+        Assert.True(mesh.Faces.Count > 500);
+        Assert.All(Enumerable.Range(0, mesh.Vertices.Count), i =>
+        {
+            var v = mesh.Vertices.Point3dAt(i);
+            Assert.InRange(Distance(box, (float)v.X, (float)v.Y, (float)v.Z), -.03f, .03f);
+        });
+        Assert.Contains("finite box", Errors(flat));
+    }
 }

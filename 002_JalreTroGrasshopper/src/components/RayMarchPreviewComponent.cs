@@ -154,7 +154,7 @@ internal sealed class RayMarchPreviewAttributes : GH_ComponentAttributes
     protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
     {
         base.Render(canvas, graphics, channel);
-        if (channel != GH_CanvasChannel.Wires) return;
+        if (channel != GH_CanvasChannel.Objects) return;
         var bounds = Bounds;
         var dot = new RectangleF(bounds.Right - 15, bounds.Bottom - 15, 11, 11);
         graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
