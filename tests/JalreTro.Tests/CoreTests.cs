@@ -130,4 +130,29 @@ public class CoreTests
         Assert.Equal("Union Intersection Difference SmoothUnion SmoothIntersection SmoothDifference", string.Join(' ', Enum.GetNames<BooleanMode>()));
         Assert.Equal("Material Normal Position OrbitTrap StepBands", string.Join(' ', Enum.GetNames<ColorMode>()));
     }
+
+    [Fact]
+    public void CoreNodesThatNoComponentReachesDoWhatTheirNamesSay()
+    {
+        var moved = new TransformNode(new SphereNode(1, Grey), Matrix4x4.CreateScale(2) * Matrix4x4.CreateTranslation(3, 0, 0));
+        Assert.Equal(-2, moved.Evaluate(new Vector3(3, 0, 0)).Distance, 4);
+        Assert.Equal(1, moved.Evaluate(new Vector3(6, 0, 0)).Distance, 4);
+        var repeated = new RepeatNode(new SphereNode(.3f, Grey), new Vector3(2, 0, 0), new Vector3(1, -1, -1));
+        Assert.Equal(-.3f, repeated.Evaluate(new Vector3(2, 0, 0)).Distance, 4);
+        Assert.Equal(1.7f, repeated.Evaluate(new Vector3(4, 0, 0)).Distance, 4);
+        var slab = new BoxNode(new Vector3(1, .2f, 2), 0, Grey);
+        Assert.True(new TwistNode(slab, MathF.PI / 2).Evaluate(new Vector3(0, .9f, 1)).Distance < 0 && slab.Evaluate(new Vector3(0, .9f, 1)).Distance > 0);
+        var ball = new SphereNode(1, Grey);
+        var p = new Vector3(.5f, .9f, .2f);
+        Assert.Equal(.65f * MathF.Min(ball.Evaluate(p).Distance, slab.Evaluate(p).Distance), new FieldFusionNode(ball, slab, FusionMode.Minimum).Evaluate(p).Distance, 5);
+        Assert.Equal(ball.Evaluate(p).Distance, new OrbitWarpNode(ball, slab, 0).Evaluate(p).Distance, 5);
+        Assert.NotEqual(ball.Evaluate(p).Distance, new OrbitWarpNode(ball, slab, .3f).Evaluate(p).Distance, 3);
+        var cube = new PlaneHullNode([new(Vector3.UnitX, -1), new(-Vector3.UnitX, -1), new(Vector3.UnitY, -1), new(-Vector3.UnitY, -1), new(Vector3.UnitZ, -1), new(-Vector3.UnitZ, -1)], 0, Grey);
+        var octahedron = PolyhedronDual.FromHull(cube, 1, 0, Grey);
+        Assert.Equal(0, octahedron.Evaluate(new Vector3(MathF.Sqrt(3), 0, 0)).Distance, 3);
+        Assert.True(octahedron.Evaluate(new Vector3(1, 1, 0)).Distance > 0);
+        var truncated = PolyhedronTruncation.FromHull(cube, 1 / 3f, 0, Grey);
+        Assert.True(truncated.Evaluate(new Vector3(.95f)).Distance > 0 && cube.Evaluate(new Vector3(.95f)).Distance < 0);
+        Assert.Equal(0, truncated.Evaluate(Vector3.UnitX).Distance, 3);
+    }
 }
