@@ -9,9 +9,9 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel;
 
-public enum GH_ParamAccess { item, list, tree }
-public enum GH_Exposure { hidden = 0, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32, senary = 64, septenary = 128 }
-public enum GH_RuntimeMessageLevel { Blank, Remark, Warning, Error }
+public enum GH_ParamAccess { item, list }
+public enum GH_Exposure { hidden = 0, primary = 2, secondary = 4, tertiary = 8, quarternary = 16, quinary = 32 }
+public enum GH_RuntimeMessageLevel { Remark, Warning, Error }
 
 public abstract class GH_AssemblyInfo
 {
@@ -67,7 +67,6 @@ public abstract class GH_ActiveObject : GH_DocumentObject
     private readonly List<(GH_RuntimeMessageLevel Level, string Text)> _messages = [];
     protected GH_ActiveObject(string name, string nickname, string description, string category, string subCategory)
         : base(name, nickname, description, category, subCategory) { }
-    public bool Locked { get; set; }
     public void AddRuntimeMessage(GH_RuntimeMessageLevel level, string text) => _messages.Add((level, text));
     public IList<string> RuntimeMessages(GH_RuntimeMessageLevel level) => _messages.Where(m => m.Level == level).Select(m => m.Text).ToList();
     public void ClearRuntimeMessages() => _messages.Clear();
@@ -104,7 +103,6 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
     {
         ClearRuntimeMessages();
         foreach (var output in Params.Output) output.ClearData();
-        if (Locked) return;
         BeforeSolveInstance();
         var missing = Params.Input.FirstOrDefault(p => !p.Optional && p.VolatileData.DataCount == 0);
         if (missing is not null) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {missing.NickName} failed to collect data");
@@ -162,7 +160,6 @@ public sealed class GH_Param : IGH_Param, IGH_Structure
     public int DataCount => _volatile.Count;
     public IEnumerable<object> AllData(bool skipNulls) => skipNulls ? _volatile.Where(v => v is not null) : _volatile;
     public void AddSource(IGH_Param source) => Sources.Add(source);
-    public void RemoveAllSources() => Sources.Clear();
     public void SetPersistentData(params object[] values) { _persistent.Clear(); _persistent.AddRange(values); }
     public void ClearData() => _volatile.Clear();
     internal void Set(IEnumerable values) { _volatile.Clear(); foreach (var v in values) _volatile.Add(Generic && v is not null and not GH_ObjectWrapper ? new GH_ObjectWrapper(v) : v); }
@@ -176,7 +173,6 @@ public abstract class GH_ParamManager
     private protected GH_ParamManager(List<IGH_Param> list) { List = list; }
     private protected List<IGH_Param> List { get; }
     public IGH_Param this[int index] => List[index];
-    public int ParamCount => List.Count;
 
     private protected int Add(string name, string nickname, string description, GH_ParamAccess access, bool generic, object[] defaults)
     {
@@ -194,21 +190,16 @@ public sealed class GH_InputParamManager : GH_ParamManager
     public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(name, nickname, description, access, false, [@default]);
-    public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int @default) => Add(name, nickname, description, access, false, [@default]);
-    public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool @default) => Add(name, nickname, description, access, false, [@default]);
-    public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add(name, nickname, description, access, false, [@default]);
     public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => Add(name, nickname, description, access, false, [@default]);
-    public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => Add(name, nickname, description, access, false, [@default]);
     public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => Add(name, nickname, description, access, false, [@default]);
     public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default) => Add(name, nickname, description, access, false, [@default]);
-    public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, false, []);
     public int AddBoxParameter(string name, string nickname, string description, GH_ParamAccess access, Box @default) => Add(name, nickname, description, access, false, [@default]);
 }
 

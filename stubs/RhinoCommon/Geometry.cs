@@ -73,8 +73,6 @@ public struct Interval
     public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
     public double T0 { get; set; }
     public double T1 { get; set; }
-    public double Min => Math.Min(T0, T1);
-    public double Max => Math.Max(T0, T1);
     public double Length => T1 - T0;
     public bool IsValid => double.IsFinite(T0) && double.IsFinite(T1);
 }
@@ -152,15 +150,6 @@ public struct Transform
     public double M00 { get; set; } public double M01 { get; set; } public double M02 { get; set; } public double M03 { get; set; }
     public double M10 { get; set; } public double M11 { get; set; } public double M12 { get; set; } public double M13 { get; set; }
     public double M20 { get; set; } public double M21 { get; set; } public double M22 { get; set; } public double M23 { get; set; }
-    public double M30 { get; set; } public double M31 { get; set; } public double M32 { get; set; } public double M33 { get; set; }
-    public static Transform Identity => new() { M00 = 1, M11 = 1, M22 = 1, M33 = 1 };
-    public static Transform Translation(Vector3d v) { var t = Identity; t.M03 = v.X; t.M13 = v.Y; t.M23 = v.Z; return t; }
-    public static Transform Scale(Point3d anchor, double s)
-    {
-        var t = Identity; t.M00 = t.M11 = t.M22 = s;
-        t.M03 = anchor.X * (1 - s); t.M13 = anchor.Y * (1 - s); t.M23 = anchor.Z * (1 - s);
-        return t;
-    }
 }
 
 public abstract class GeometryBase
@@ -176,11 +165,10 @@ public sealed class MeshingParameters
 
 public struct MeshFace
 {
-    public MeshFace(int a, int b, int c) { A = a; B = b; C = c; D = c; }
+    public MeshFace(int a, int b, int c) { A = a; B = b; C = c; }
     public int A { get; set; }
     public int B { get; set; }
     public int C { get; set; }
-    public int D { get; set; }
 }
 
 public sealed class MeshPoint

@@ -29,7 +29,7 @@ public sealed class TriangleShellNode : SdfNode
         return SdfSample.Plain(MathF.Sqrt(best) - Thickness) with { Albedo = Color };
     }
 
-    public static float TriangleDistanceSquared(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+    private static float TriangleDistanceSquared(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
     {
         Vector3 ba = b - a, pa = p - a, cb = c - b, pb = p - b, ac = a - c, pc = p - c;
         var n = Vector3.Cross(ba, ac);

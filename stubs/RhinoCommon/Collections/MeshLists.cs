@@ -28,7 +28,6 @@ public sealed class MeshVertexNormalList
     private readonly List<Vector3d> _normals = [];
     internal MeshVertexNormalList(Mesh mesh) { _mesh = mesh; }
     public int Count => _normals.Count;
-    public Vector3d this[int index] => _normals[index];
 
     /// <summary>Area-weighted vertex normals from the faces.</summary>
     public bool ComputeNormals()

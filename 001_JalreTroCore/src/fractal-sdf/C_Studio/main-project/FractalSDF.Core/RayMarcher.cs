@@ -70,7 +70,7 @@ public static class RayMarcher
     }
 
     /// <summary>The ray of pixel (x, y) through the near-plane frustum.</summary>
-    public static (Vector3 Origin, Vector3 Direction) CameraRay(CameraFrame camera, int x, int y, int width, int height)
+    private static (Vector3 Origin, Vector3 Direction) CameraRay(CameraFrame camera, int x, int y, int width, int height)
     {
         float u = (x + .5f) / width, v = (y + .5f) / height;
         float px = camera.FrustumLeft + (camera.FrustumRight - camera.FrustumLeft) * u;
@@ -156,7 +156,7 @@ public static class RayMarcher
     private static Vector3 Fog(Vector3 color, float t, RayMarchSettings settings)
         => Vector3.Lerp(color, settings.FogColor ?? DefaultEnvironment, 1 - MathF.Exp(-MathF.Max(settings.FogDensity, 0) * t));
 
-    public static Vector3 Normal(ISdfNode scene, Vector3 p, float epsilon)
+    private static Vector3 Normal(ISdfNode scene, Vector3 p, float epsilon)
     {
         float h = MathF.Max(epsilon, 1e-4f);
         var n = new Vector3(
