@@ -36,8 +36,7 @@ public class ComponentJobTests
     public void PrimitivesAreNegativeInsideZeroOnTheirSurfaceAndPositiveOutside(Type type, float ix, float iy, float iz, float sx, float sy, float sz)
     {
         var definition = new Definition();
-        var component = (GH_Component)Activator.CreateInstance(type)!;
-        definition.Document.AddObject(component, false);
+        var component = definition.Add(type);
         definition.Solve();
         Assert.True(Distance(component, ix, iy, iz) < 0);
         Assert.Equal(0, Distance(component, sx, sy, sz), 3);
@@ -52,8 +51,7 @@ public class ComponentJobTests
     public void PolyhedraAreClosedSolidsAroundTheOrigin(Type type)
     {
         var definition = new Definition();
-        var component = (GH_Component)Activator.CreateInstance(type)!;
-        definition.Document.AddObject(component, false);
+        var component = definition.Add(type);
         if (component is SymmetryCompoundComponent) component.Params.Input[0].AddSource(definition.Add<BoxComponent>().Params.Output[0]);
         definition.Solve();
         Assert.True(Distance(component, 0, 0, 0) < 0, type.Name);
@@ -108,8 +106,7 @@ public class ComponentJobTests
     public void FractalsGiveFiniteDistanceEstimatesWithASurfaceInView(Type type)
     {
         var definition = new Definition();
-        var component = (GH_Component)Activator.CreateInstance(type)!;
-        definition.Document.AddObject(component, false);
+        var component = definition.Add(type);
         definition.Solve();
         var field = Field(component);
         // Sphere tracing from outside toward the origin reaches the surface, with finite estimates all the way.

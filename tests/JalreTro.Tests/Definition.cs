@@ -29,6 +29,13 @@ internal sealed class Definition
         return component;
     }
 
+    public GH_Component Add(Type type)
+    {
+        var component = (GH_Component)Activator.CreateInstance(type)!;
+        Document.AddObject(component, false);
+        return component;
+    }
+
     public Definition Solve()
     {
         Document.NewSolution(false);
