@@ -56,6 +56,7 @@ public class GpuKernelTests
                 new ProceduralMaterialNode(box, 1, Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ, 3, 0, .3f, -1, -1, 1, .6f),
                 new MaterialRampNode(new TransformNode(sphere, Matrix4x4.CreateTranslation(0, 0, 1)), 2, Vector3.UnitZ, 2, [Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ], [0, 1], [.2f], [0, .5f], [1.3f, 1.6f]),
                 new ColorNode(new FieldFusionNode(sphere, box, FusionMode.Add), Vector3.One)], BooleanMode.Union) },
+            { "fog and ao", new BooleanNode([new BoxNode(new Vector3(.6f), .05f, Grey), new TorusNode(.8f, .2f, Grey)], BooleanMode.SmoothUnion, .2f) },
             { "volume", new BooleanNode([new VolumeNode(new SphereNode(.9f, Grey), 8, .2f, 3, 3, .2f, false), new VolumeNode(new SphereNode(.4f, Vector3.UnitX), 4, .1f, 2, 2, 0, true)], BooleanMode.Union) },
         };
         return data;
@@ -67,7 +68,8 @@ public class GpuKernelTests
     {
         Assert.True(GpuSceneCompiler.TryCompile(scene, out string source, out string reason), reason);
         var settings = family == "materials" ? Small with { ColorMode = ColorMode.OrbitTrap, GradientColors = [Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ], Transmission = .3f }
-            : family == "primitives" ? Small with { TransparentBackground = false, ReflectionBounces = 2 } : Small;
+            : family == "primitives" ? Small with { TransparentBackground = false, ReflectionBounces = 2 }
+            : family == "fog and ao" ? Small with { FogColor = Vector3.One, AmbientOcclusionRadius = 1 } : Small;
         var camera = family == "polyhedra" ? Camera with { Orthographic = true, FrustumLeft = -1.5f, FrustumRight = 1.5f, FrustumBottom = -1.5f, FrustumTop = 1.5f } : Camera;
         var gpu = PoclKernel.Render(source, camera, settings);
         var cpu = RayMarcher.Render(scene, camera, settings);

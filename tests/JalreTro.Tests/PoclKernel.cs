@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -8,7 +7,7 @@ namespace JalreTro.Tests;
 
 /// <summary>
 /// Builds and runs a GpuSceneCompiler kernel on POCL's CPU device with the argument order of OpenClRayMarcher, after
-/// the same source replacements that OpenClRayMarcher.TryRender makes (which runs on Windows GPUs only).
+/// the source replacements of OpenClRayMarcher.ApplySettings, which OpenClRayMarcher.TryRender makes (which runs on Windows GPUs only).
 /// </summary>
 internal static unsafe class PoclKernel
 {
@@ -18,11 +17,8 @@ internal static unsafe class PoclKernel
 
     public static byte[] Render(string source, CameraFrame camera, RayMarchSettings settings)
     {
-        string ao = MathF.Max(settings.AmbientOcclusionRadius, 0.001f).ToString("R", CultureInfo.InvariantCulture) + "f";
-        source = source.Replace("ambient_occlusion(p,n,hitEps)", $"ambient_occlusion_radius(p,n,hitEps,{ao})", StringComparison.Ordinal);
+        source = OpenClRayMarcher.ApplySettings(source, settings);
         var fog = settings.FogColor ?? new Vector3(0.08f, 0.11f, 0.18f);
-        source = source.Replace("mix((float3)(0.015f,0.02f,0.03f),(float3)(0.08f,0.11f,0.18f),0.5f+0.5f*ray.z)",
-            string.Create(CultureInfo.InvariantCulture, $"(float3)({fog.X:R}f,{fog.Y:R}f,{fog.Z:R}f)"), StringComparison.Ordinal);
         lock (Gate)
         {
             if (_context == IntPtr.Zero) Initialize();

@@ -74,7 +74,7 @@ public static class GpuSceneCompiler
         if (!type.IsValueType) visiting.Remove(value);
     }
 
-    private sealed class Builder
+    internal sealed class Builder
     {
         private readonly StringBuilder _functions = new();
         private int _next;
@@ -89,7 +89,7 @@ public static class GpuSceneCompiler
             return name;
         }
 
-        private static string F(float v) =>
+        internal static string F(float v) =>
             float.IsNaN(v) ? "NAN" : float.IsPositiveInfinity(v) ? "INFINITY" : float.IsNegativeInfinity(v) ? "(-INFINITY)" : Literal(v);
 
         private static string Literal(float v)
@@ -99,7 +99,7 @@ public static class GpuSceneCompiler
             return v < 0 || s.StartsWith('-') ? "(" + s + "f)" : s + "f";
         }
 
-        private static string V(Vector3 v) => $"(float3)({F(v.X)},{F(v.Y)},{F(v.Z)})";
+        internal static string V(Vector3 v) => $"(float3)({F(v.X)},{F(v.Y)},{F(v.Z)})";
         private static string V(Vector4 v) => $"(float4)({F(v.X)},{F(v.Y)},{F(v.Z)},{F(v.W)})";
         private static string V(Vector2 v) => $"(float2)({F(v.X)},{F(v.Y)})";
         private static string B(bool b) => b ? "1" : "0";

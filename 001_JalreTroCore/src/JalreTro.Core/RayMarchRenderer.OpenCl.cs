@@ -51,13 +51,7 @@ public static class OpenClRayMarcher
                 try { _runtime ??= new Runtime(); }
                 catch (Exception ex) { _initializationError = ex.Message; status = ex.Message; return false; }
 
-                string source = compiled.Source!;
-                float ao = MathF.Max(settings.AmbientOcclusionRadius, 0.001f);
-                string aoLiteral = ao.ToString("R", CultureInfo.InvariantCulture) + "f";
-                source = source.Replace("ambient_occlusion(p,n,hitEps)", $"ambient_occlusion_radius(p,n,hitEps,{aoLiteral})", StringComparison.Ordinal);
-                var fogBackground = settings.FogColor ?? new Vector3(0.08f, 0.11f, 0.18f);
-                string fog = $"(float3)({fogBackground.X.ToString("R", CultureInfo.InvariantCulture)}f,{fogBackground.Y.ToString("R", CultureInfo.InvariantCulture)}f,{fogBackground.Z.ToString("R", CultureInfo.InvariantCulture)}f)";
-                source = source.Replace("mix((float3)(0.015f,0.02f,0.03f),(float3)(0.08f,0.11f,0.18f),0.5f+0.5f*ray.z)", fog, StringComparison.Ordinal);
+                string source = ApplySettings(compiled.Source!, settings);
 
                 pixels = _runtime.Render(source, camera, settings, token);
                 status = "GPU · " + _runtime.DeviceName;
@@ -66,6 +60,17 @@ public static class OpenClRayMarcher
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { status = "OpenCL render failed: " + ex.Message; return false; }
+    }
+
+    /// <summary>Writes the AO radius and the fog colour of the settings into a GpuSceneCompiler kernel source.</summary>
+    internal static string ApplySettings(string source, RayMarchSettings settings)
+    {
+        float ao = MathF.Max(settings.AmbientOcclusionRadius, 0.001f);
+        string aoLiteral = GpuSceneCompiler.Builder.F(ao);
+        source = source.Replace("ambient_occlusion(p,n,hitEps)", $"ambient_occlusion_radius(p,n,hitEps,{aoLiteral})", StringComparison.Ordinal);
+        var fogBackground = settings.FogColor ?? new Vector3(0.08f, 0.11f, 0.18f);
+        string fog = GpuSceneCompiler.Builder.V(fogBackground);
+        return source.Replace("mix((float3)(0.015f,0.02f,0.03f),(float3)(0.08f,0.11f,0.18f),0.5f+0.5f*ray.z)", fog, StringComparison.Ordinal);
     }
 
     private sealed class Runtime : IDisposable
