@@ -66,12 +66,18 @@ public class ComponentJobTests
         var right = definition.Add<ArchimedeanPolyhedraComponent>(11, 1);
         var catalan = definition.Add<CatalanPolyhedraComponent>(12, 1);
         var flat = definition.Add<ArchimedeanPolyhedraComponent>(2, 0, 0.0);
+        var truncatedCube = definition.Add<ArchimedeanPolyhedraComponent>(2);
+        var truncatedDodecahedron = definition.Add<ArchimedeanPolyhedraComponent>(6);
         definition.Solve();
         var points = Enumerable.Range(0, 50).Select(i => new Vector3(MathF.Sin(i), MathF.Cos(i * 1.7f), MathF.Sin(i * .3f)) * .95f).ToArray();
         Assert.Contains(points, p => MathF.Abs(Field(left).Evaluate(p).Distance - Field(right).Evaluate(p).Distance) > 1e-3f);
         Assert.All(points, p => Assert.Equal(Field(left).Evaluate(p).Distance, Field(right).Evaluate(p with { X = -p.X }).Distance, 3));
         Assert.True(Distance(catalan, 0, 0, 0) < 0);
         Assert.Contains("closed convex hull", Errors(flat));
+        // 8 triangles and 6 octagons; regular decagons put the triangles 1.1698 times as far out as the decagons.
+        Assert.Equal(14, Assert.IsType<PlaneHullNode>(Output(truncatedCube)).Planes.Count);
+        var offsets = Assert.IsType<PlaneHullNode>(Output(truncatedDodecahedron)).Planes.Select(plane => -plane.Offset).ToArray();
+        Assert.Equal(1.1698f, offsets.Max() / offsets.Min(), 3);
     }
 
     [Fact]
@@ -122,6 +128,18 @@ public class ComponentJobTests
             }
             return field.Evaluate(origin).Distance > 0 && d <= 2e-3f;
         });
+    }
+
+    [Fact]
+    public void SphereIfsDistanceFollowsTheInversionInsideTheFoldRadius()
+    {
+        var definition = new Definition();
+        var ifs = definition.Add<SphereIfsComponent>(1);
+        definition.Solve();
+        const float h = 1e-3f;
+        var gradient = new Vector3(Distance(ifs, .2f + h, .1f, .1f) - Distance(ifs, .2f - h, .1f, .1f), Distance(ifs, .2f, .1f + h, .1f) - Distance(ifs, .2f, .1f - h, .1f),
+            Distance(ifs, .2f, .1f, .1f + h) - Distance(ifs, .2f, .1f, .1f - h)) / (2 * h);
+        Assert.InRange(gradient.Length(), .1f, 1.05f);
     }
 
     [Fact]

@@ -23,6 +23,9 @@ public class CoreTests
         Assert.Equal(.9f, shell.Evaluate(new Vector3(.2f, .2f, 1)).Distance, 4);
         Assert.Equal(.9f, shell.Evaluate(new Vector3(-1, 0, 0)).Distance, 4);
         Assert.Equal(Vector3.UnitX, shell.Evaluate(Vector3.Zero).Albedo);
+        // Negative sizes are sanitized, and the rounding is clamped to the sanitized sizes.
+        Assert.Equal(1, new RoundedCylinderNode(-1, 1, .1f, Grey).Evaluate(new Vector3(0, 0, 2)).Distance, 3);
+        Assert.Equal(new RoundedConeNode(1, .5f, 0, 0, Grey).Evaluate(Vector3.One).Distance, new RoundedConeNode(1, .5f, -1, .1f, Grey).Evaluate(Vector3.One).Distance, 3);
     }
 
     [Fact]
@@ -105,7 +108,11 @@ public class CoreTests
         solids.Add(RegularStarPolyhedra.SmallStellatedDodecahedron(1, 0, Grey));
         solids.Add(RegularStarPolyhedra.GreatStellatedDodecahedron(1, 0, Grey));
         solids.Add(RegularStarPolyhedra.GreatDodecahedron(1, 0, Grey));
-        solids.Add(RegularStarPolyhedra.GreatIcosahedron(1, 0, Grey));
+        var greatIcosahedron = RegularStarPolyhedra.GreatIcosahedron(1, 0, Grey);
+        solids.Add(greatIcosahedron);
+        // Its hull is the icosahedron: outside the hull's face planes on the threefold axes, a vertex on each fivefold axis.
+        Assert.True(greatIcosahedron.Evaluate(Vector3.Normalize(Vector3.One) * .85f).Distance > 0);
+        Assert.True(greatIcosahedron.Evaluate(Vector3.Normalize(new Vector3(0, 1, 1.618034f)) * .95f).Distance < 0);
         solids.Add(RegularStarPolyhedra.HullFaceSpikes(ArchimedeanPolyhedra.Create(1, 1, 0, Grey), .5f, 1, 1, 0, Grey));
         foreach (var solid in solids)
         {
@@ -154,5 +161,10 @@ public class CoreTests
         var truncated = PolyhedronTruncation.FromHull(cube, 1 / 3f, 0, Grey);
         Assert.True(truncated.Evaluate(new Vector3(.95f)).Distance > 0 && cube.Evaluate(new Vector3(.95f)).Distance < 0);
         Assert.Equal(0, truncated.Evaluate(Vector3.UnitX).Distance, 3);
+        var scaled = new PlaneHullNode(cube.Planes.Select(plane => new PolyhedronPlane(plane.Normal * 2, plane.Offset * 2)), 0, Grey);
+        Assert.Equal(1, scaled.Evaluate(new Vector3(2, 0, 0)).Distance, 4);
+        var q = new Quaternion(.3f, -.2f, .5f, .7f);
+        var squared = q * q;
+        Assert.True(Vector4.Distance(new(squared.X, squared.Y, squared.Z, squared.W), HypercomplexJuliaNode.Iterate(new(.3f, -.2f, .5f, .7f), HypercomplexMode.Quaternion, Vector3.One)) < 1e-6f);
     }
 }

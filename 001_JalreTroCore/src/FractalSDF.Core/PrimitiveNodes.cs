@@ -28,7 +28,7 @@ public sealed class RoundedCylinderNode : SdfNode
     {
         Radius = MathF.Max(radius, 1e-5f);
         HalfHeight = MathF.Max(halfHeight, 1e-5f);
-        Round = Math.Clamp(round, 0f, MathF.Min(radius, halfHeight));
+        Round = Math.Clamp(round, 0f, MathF.Min(Radius, HalfHeight));
         Color = color;
     }
 
@@ -148,7 +148,7 @@ public sealed class RoundedConeNode : SdfNode
         BottomRadius = MathF.Max(bottomRadius, 1e-5f);
         TopRadius = MathF.Max(topRadius, 1e-5f);
         HalfHeight = MathF.Max(halfHeight, 1e-5f);
-        Round = Math.Clamp(round, 0f, MathF.Min(MathF.Min(bottomRadius, topRadius), halfHeight));
+        Round = Math.Clamp(round, 0f, MathF.Min(MathF.Min(BottomRadius, TopRadius), HalfHeight));
         Color = color;
     }
 

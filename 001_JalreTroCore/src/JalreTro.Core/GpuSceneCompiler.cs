@@ -425,7 +425,7 @@ public static class GpuSceneCompiler
         private static string SphereIfs(SphereIfsNode n) => $$"""
             float3 z=p; float dr=1.0f; float4 trap=(float4)(FLT_MAX);
             for(int i=0;i<{{n.Iterations}};i++){
-             float r2=fmax(dot(z,z),1e-8f); if(r2<{{F(n.FoldRadius * n.FoldRadius)}}) z*={{F(n.FoldRadius * n.FoldRadius)}}/r2;
+             float r2=fmax(dot(z,z),1e-8f); if(r2<{{F(n.FoldRadius * n.FoldRadius)}}){ z*={{F(n.FoldRadius * n.FoldRadius)}}/r2; dr*={{F(n.FoldRadius * n.FoldRadius)}}/r2; }
              z=fabs(z)*{{F(n.Scale)}}-{{V(n.Offset * (n.Scale - 1))}}; dr*={{F(n.Scale)}}; trap=fmin(trap,(float4)(fabs(z),sqrt(r2)));
             }
             return mk((length(z)-{{F(n.Radius)}})/dr,{{V(n.Color)}},trap);
@@ -723,6 +723,7 @@ float4 hyper_iterate(float4 q, int mode, float3 axis)
     float3 xyz = q.xyz;
     if (mode == 1) { float4 product = (float4)(2.0f * q.w * xyz, q.w * q.w + xyz.x * xyz.x - xyz.y * xyz.y - xyz.z * xyz.z); return (float4)(product.xyz * axis, product.w); }
     float4 square = (float4)(2.0f * q.w * xyz, q.w * q.w - dot(xyz, xyz)); float3 s = square.xyz;
+    if (mode == 3) return (float4)(s * axis, square.w);
     return (float4)((square.w * xyz + q.w * s + cross(s, xyz)) * axis, square.w * q.w - dot(s, xyz));
 }
 """;

@@ -65,6 +65,7 @@ public sealed class HypercomplexJuliaNode : SdfNode
         }
         var square = new Vector4(2f * q.W * xyz, q.W * q.W - Vector3.Dot(xyz,xyz));
         var s = new Vector3(square.X,square.Y,square.Z);
+        if (mode == HypercomplexMode.Quaternion) return new Vector4(s * axis, square.W);
         return new Vector4((square.W * xyz + q.W * s + Vector3.Cross(s,xyz)) * axis, square.W * q.W - Vector3.Dot(s,xyz));
     }
 

@@ -46,7 +46,7 @@ public sealed class SphereIfsNode : SdfNode
         var z = p; float dr = 1; var min = new Vector4(float.MaxValue);
         for (int k = 0; k < Iterations; k++)
         {
-            float r2 = MathF.Max(z.LengthSquared(), 1e-8f); if (r2 < FoldRadius * FoldRadius) z *= FoldRadius * FoldRadius / r2;
+            float r2 = MathF.Max(z.LengthSquared(), 1e-8f); if (r2 < FoldRadius * FoldRadius) { z *= FoldRadius * FoldRadius / r2; dr *= FoldRadius * FoldRadius / r2; }
             z = Abs(z) * Scale - Offset * (Scale - 1); dr *= Scale; min = Vector4.Min(min, new Vector4(Abs(z), MathF.Sqrt(r2)));
         }
         return new((z.Length() - Radius) / dr, Color, min, 0, 1, -1, -1, -1, -1);

@@ -54,8 +54,8 @@ public static class RegularStarPolyhedra
 
     public static ISdfNode GreatIcosahedron(float radius, float thickness, System.Numerics.Vector3 color)
     {
-        var vertices = DodecaVertices(radius);
-        var faces = ConvexPentagonalFaces(vertices);
+        var vertices = IcosaVertices(radius);
+        var faces = IcosaFaces();
         return ConcaveFaceSolid(vertices, faces, .16f, thickness, color);
     }
 

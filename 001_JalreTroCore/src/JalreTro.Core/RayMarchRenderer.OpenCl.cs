@@ -97,9 +97,13 @@ public static class OpenClRayMarcher
             if (_device == IntPtr.Zero) throw new InvalidOperationException("No OpenCL GPU device was found.");
             _context = OpenCl.clCreateContext(IntPtr.Zero, 1, [_device], IntPtr.Zero, IntPtr.Zero, out int error);
             Check(error, nameof(OpenCl.clCreateContext));
-            _queue = OpenCl.clCreateCommandQueue(_context, _device, 0, out error);
-            Check(error, nameof(OpenCl.clCreateCommandQueue));
-            DeviceName = GetDeviceString(_device, OpenCl.CL_DEVICE_NAME);
+            try
+            {
+                _queue = OpenCl.clCreateCommandQueue(_context, _device, 0, out error);
+                Check(error, nameof(OpenCl.clCreateCommandQueue));
+                DeviceName = GetDeviceString(_device, OpenCl.CL_DEVICE_NAME);
+            }
+            catch { Dispose(); throw; }
         }
 
         public byte[] Render(string source, CameraFrame camera, RayMarchSettings settings, CancellationToken token)

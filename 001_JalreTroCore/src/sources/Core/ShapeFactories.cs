@@ -96,12 +96,12 @@ public static class ArchimedeanPolyhedra
         if (type == 8) return HullFrom(SignedPermutations(1, 1 + MathF.Sqrt(2), 1 + 2 * MathF.Sqrt(2)), radius, color, round);
         if (type == 9) return HullFrom(EvenSignedPermutations(1, 1, 4.2360682f).Concat(EvenSignedPermutations(2.6180341f, 1.618034f, 3.236068f)).Concat(EvenSignedPermutations(3.618034f, 0, 2.6180341f)).ToArray(), radius, color, round);
         if (type == 10) { var p = .618034f; return HullFrom(EvenSignedPermutations(p, p, 4.618034f).Concat(EvenSignedPermutations(2 * p, 1.618034f, 4.236068f)).Concat(EvenSignedPermutations(p, 2.6180341f, 3.8541021f)).Concat(EvenSignedPermutations(2.236068f, 2, 3.618034f)).Concat(EvenSignedPermutations(1.618034f, 3, 3.236068f)).ToArray(), radius, color, round); }
-        if (type == 5 || type == 6 || type == 7) return PolyhedronTruncation.FromHull(type == 6 ? HullFrom(DodecahedronVertices(), radius, color) : HullFrom(IcosahedronVertices(), radius, color), type == 5 ? .4999f : 1f / 3f, round, color);
+        if (type == 5 || type == 6 || type == 7) return PolyhedronTruncation.FromHull(type == 6 ? HullFrom(DodecahedronVertices(), radius, color) : HullFrom(IcosahedronVertices(), radius, color), type == 5 ? .4999f : type == 6 ? .2763932f : 1f / 3f, round, color);
         var unit = type switch
         {
             0 => TruncatedTetrahedron(),
             1 => SignedPermutations(1, 1, 0),
-            2 => SignedPermutations(1, MathF.Sqrt(2) - 1, MathF.Sqrt(2) - 1),
+            2 => SignedPermutations(MathF.Sqrt(2) - 1, 1, 1),
             3 => SignedPermutations(0, 1, 2),
             _ => SignedPermutations(1, 1, 1 + MathF.Sqrt(2)),
         };

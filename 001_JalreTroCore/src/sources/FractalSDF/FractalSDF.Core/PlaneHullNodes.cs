@@ -9,7 +9,7 @@ public readonly record struct PolyhedronPlane(Vector3 Normal, float Offset)
 {
     public PolyhedronPlane Normalized => new(
         Normal.LengthSquared() < 1e-12f ? Vector3.UnitZ : Vector3.Normalize(Normal),
-        Offset);
+        Normal.LengthSquared() < 1e-12f ? Offset : Offset / Normal.Length());
 }
 
 /// <summary>Exact supporting-plane polyhedron. Runtime distance primitive.</summary>

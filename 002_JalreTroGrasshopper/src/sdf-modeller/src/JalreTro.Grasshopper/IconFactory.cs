@@ -466,7 +466,7 @@ internal static class IconFactory
                         break;
                     case ComponentIcon.Sierpinski:
                         g.FillPolygon(fill, new[] { new PointF(12, 3), new PointF(21, 20), new PointF(3, 20) });
-                        g.FillPolygon(new SolidBrush(Color.FromArgb(238, 27, 31, 42)), new[] { new PointF(12, 9), new PointF(16, 16), new PointF(8, 16) });
+                        g.FillPolygon(panel, new[] { new PointF(12, 9), new PointF(16, 16), new PointF(8, 16) });
                         g.DrawPolygon(shape, new[] { new PointF(12, 3), new PointF(21, 20), new PointF(3, 20) });
                         break;
                     case ComponentIcon.QuaternionJulia:
@@ -654,9 +654,9 @@ internal static class IconFactory
                         g.DrawLine(detail, 18, 17, 14, 13);
                         break;
                     case ComponentIcon.Color:
-                        g.FillEllipse(new SolidBrush(Color.FromArgb(240, 244, 77, 93)), 4, 6, 8, 8);
-                        g.FillEllipse(new SolidBrush(Color.FromArgb(230, 62, 190, 150)), 9, 4, 8, 8);
-                        g.FillEllipse(new SolidBrush(Color.FromArgb(230, 71, 132, 242)), 10, 11, 8, 8);
+                        using (var dot = new SolidBrush(Color.FromArgb(240, 244, 77, 93))) g.FillEllipse(dot, 4, 6, 8, 8);
+                        using (var dot = new SolidBrush(Color.FromArgb(230, 62, 190, 150))) g.FillEllipse(dot, 9, 4, 8, 8);
+                        using (var dot = new SolidBrush(Color.FromArgb(230, 71, 132, 242))) g.FillEllipse(dot, 10, 11, 8, 8);
                         g.DrawEllipse(shape, 4, 6, 8, 8);
                         break;
                     case ComponentIcon.Material:
