@@ -7,7 +7,6 @@ public sealed class MandelbulbNode(int iterations, float power, float bailout, V
     private readonly int _iterations = Math.Clamp(iterations, 1, 64);
     private readonly float _power = Math.Clamp(power, 1.01f, 32f);
     private readonly float _bailout = MathF.Max(bailout, 2f);
-    Vector3 _color = color;
     public int Iterations => _iterations;
     public float Power => _power;
     public float Bailout => _bailout;
@@ -44,7 +43,7 @@ public sealed class MandelbulbNode(int iterations, float power, float bailout, V
             z = Rotate(zrp * new Vector3(MathF.Sin(polar) * MathF.Cos(azimuth), MathF.Sin(polar) * MathF.Sin(azimuth), MathF.Cos(polar)), IterationRotation) + p * CScale + Julia;
         }
         float d = .175f * MathF.Log(MathF.Max(r, 1e-8f)) * r / MathF.Max(dr, 1e-8f);
-        Vector3 c = Vector3.Lerp(_color * .55f, _color * 1.35f, i / (float)_iterations);
+        Vector3 c = Vector3.Lerp(Color * .55f, Color * 1.35f, i / (float)_iterations);
         return new SdfSample(d, c, trap, 0, 1, -1, -1, -1, -1);
     }
     private static Vector3 Rotate(Vector3 p, Vector3 a) { float cx = MathF.Cos(a.X), sx = MathF.Sin(a.X); float cy = MathF.Cos(a.Y), sy = MathF.Sin(a.Y); float cz = MathF.Cos(a.Z), sz = MathF.Sin(a.Z); p = new(p.X, p.Y * cx - p.Z * sx, p.Y * sx + p.Z * cx); p = new(p.X * cy + p.Z * sy, p.Y, -p.X * sy + p.Z * cy); return new(p.X * cz - p.Y * sz, p.X * sz + p.Y * cz, p.Z); }
@@ -53,7 +52,6 @@ public sealed class MandelbulbNode(int iterations, float power, float bailout, V
 public sealed class MengerNode(int iterations, float scale, Vector3 color) : SdfNode
 {
     private readonly int _iterations = Math.Clamp(iterations, 0, 10); private readonly float _scale = MathF.Max(scale, 1.01f);
-    Vector3 _color = color;
     public int Iterations => _iterations;
     public float Scale => _scale;
     public Vector3 Color { get; } = color;
@@ -73,7 +71,7 @@ public sealed class MengerNode(int iterations, float scale, Vector3 color) : Sdf
             d = MathF.Max(d, cross);
             trap = Vector4.Min(trap, new Vector4(h, cross));
         }
-        return new SdfSample(d, _color, trap, 0, 1, -1, -1, -1, -1);
+        return new SdfSample(d, Color, trap, 0, 1, -1, -1, -1, -1);
     }
     private static float Mod(float x, float y) => x - y * MathF.Floor(x / y);
 }
@@ -82,8 +80,6 @@ public sealed class KaleidoscopicIfsNode(int iterations, float scale, Vector3 of
 {
     private readonly int _iterations = Math.Clamp(iterations, 1, 32);
     private readonly float _scale = MathF.Max(scale, 1.01f);
-    Vector3 _offset = offset;
-    Vector3 _color = color;
     public int Iterations => _iterations;
     public float Scale => _scale;
     public Vector3 Offset { get; } = offset;
@@ -109,12 +105,12 @@ public sealed class KaleidoscopicIfsNode(int iterations, float scale, Vector3 of
             if (z.X < z.Y) (z.X, z.Y) = (z.Y, z.X);
             if (z.X < z.Z) (z.X, z.Z) = (z.Z, z.X);
             if (z.Y < z.Z) (z.Y, z.Z) = (z.Z, z.Y);
-            z = z * _scale - _offset * (_scale - 1f);
+            z = z * _scale - Offset * (_scale - 1f);
             scaleProduct *= _scale;
             trap = Vector4.Min(trap, new Vector4(Abs(z), z.Length()));
         }
         float d = (z.Length() - 1f) / scaleProduct;
-        return new SdfSample(d, _color, trap, 0, 1, -1, -1, -1, -1);
+        return new SdfSample(d, Color, trap, 0, 1, -1, -1, -1, -1);
     }
     private static Vector3 Rotate(Vector3 p, Vector3 a) { float cx = MathF.Cos(a.X), sx = MathF.Sin(a.X); float cy = MathF.Cos(a.Y), sy = MathF.Sin(a.Y); float cz = MathF.Cos(a.Z), sz = MathF.Sin(a.Z); p = new(p.X, p.Y * cx - p.Z * sx, p.Y * sx + p.Z * cx); p = new(p.X * cy + p.Z * sy, p.Y, -p.X * sy + p.Z * cy); return new(p.X * cz - p.Y * sz, p.X * sz + p.Y * cz, p.Z); }
 }

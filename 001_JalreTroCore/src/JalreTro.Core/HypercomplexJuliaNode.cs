@@ -71,6 +71,6 @@ public sealed class HypercomplexJuliaNode : SdfNode
 
     // Rotate all six coordinate planes of 4D space by independent angles so geometry in the
     // dropped W axis can project into the three visible dimensions.
-    internal static Vector4 Rotate4(Vector4 q, Vector3 a, Vector3 b) { Rot(ref q.X,ref q.Y,a.X); Rot(ref q.Y,ref q.Z,a.Y); Rot(ref q.X,ref q.Z,a.Z); Rot(ref q.X,ref q.W,b.X); Rot(ref q.Y,ref q.W,b.Y); Rot(ref q.Z,ref q.W,b.Z); return q; }
-    internal static void Rot(ref float x,ref float y,float angle){var c=MathF.Cos(angle);var s=MathF.Sin(angle);var nx=x*c+y*s;var ny=-x*s+y*c;x=nx;y=ny;}
+    internal static Vector4 Rotate4(Vector4 q, Vector3 a, Vector3 b) { RotatePlane(ref q.X,ref q.Y,a.X); RotatePlane(ref q.Y,ref q.Z,a.Y); RotatePlane(ref q.X,ref q.Z,a.Z); RotatePlane(ref q.X,ref q.W,b.X); RotatePlane(ref q.Y,ref q.W,b.Y); RotatePlane(ref q.Z,ref q.W,b.Z); return q; }
+    internal static void RotatePlane(ref float x,ref float y,float angle){var c=MathF.Cos(angle);var s=MathF.Sin(angle);var nx=x*c+y*s;var ny=-x*s+y*c;x=nx;y=ny;}
 }

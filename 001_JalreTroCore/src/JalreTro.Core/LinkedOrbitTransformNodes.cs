@@ -6,22 +6,21 @@ namespace JalreTro.Core;
 public enum FusionMode{Add,Subtract,Multiply,Divide,AbsoluteDifference,Minimum,Maximum}
 
 public sealed class FieldFusionNode:SdfNode{
-    FusionMode _mode;
-    public FieldFusionNode(ISdfNode a,ISdfNode b,FusionMode mode,float strength=1,float safety=.65f){_mode=mode;A=a;B=b;Mode=_mode;Strength=strength;Safety=Math.Clamp(MathF.Abs(safety),.05f,1);}
+    public FieldFusionNode(ISdfNode a,ISdfNode b,FusionMode mode,float strength=1,float safety=.65f){A=a;B=b;Mode=mode;Strength=strength;Safety=Math.Clamp(MathF.Abs(safety),.05f,1);}
     public ISdfNode A{get;}
     public ISdfNode B{get;}
     public FusionMode Mode{get;}
     public float Strength{get;}
     public float Safety{get;}
-    public override string Name=>$"Fusion({_mode})";
+    public override string Name=>$"Fusion({Mode})";
     public override SdfSample Evaluate(Vector3 p){
-        var sample_a=A.Evaluate(p);
-        var sample_b=B.Evaluate(p);
+        var sampleA=A.Evaluate(p);
+        var sampleB=B.Evaluate(p);
         float strength=Strength;
         float s=MathF.Abs(strength);
-        float a=sample_a.Distance;
-        float b=sample_b.Distance;
-        float value=_mode switch{
+        float a=sampleA.Distance;
+        float b=sampleB.Distance;
+        float value=Mode switch{
             FusionMode.Add=>(a+strength*b)/(1+s),
             FusionMode.Subtract=>(a-strength*b)/(1+s),
             FusionMode.Multiply=>a*b*strength/(s*(MathF.Abs(a)+MathF.Abs(b))+1e-4f),
@@ -30,7 +29,7 @@ public sealed class FieldFusionNode:SdfNode{
             FusionMode.Minimum=>MathF.Min(a,strength*b)/MathF.Max(1,s),
             FusionMode.Maximum=>MathF.Max(a,strength*b)/MathF.Max(1,s),
             _=>a};
-        return new(value*Safety,Vector3.Lerp(sample_a.Albedo,sample_b.Albedo,.5f),Vector4.Lerp(sample_a.Trap,sample_b.Trap,.5f),MathF.Max(sample_a.Density,sample_b.Density),MathF.Max(sample_a.SurfaceWeight,sample_b.SurfaceWeight),BlendPhysical(sample_a.Metallic,sample_b.Metallic),BlendPhysical(sample_a.Roughness,sample_b.Roughness),BlendPhysical(sample_a.Transmission,sample_b.Transmission),BlendPhysical(sample_a.Ior,sample_b.Ior));
+        return new(value*Safety,Vector3.Lerp(sampleA.Albedo,sampleB.Albedo,.5f),Vector4.Lerp(sampleA.Trap,sampleB.Trap,.5f),MathF.Max(sampleA.Density,sampleB.Density),MathF.Max(sampleA.SurfaceWeight,sampleB.SurfaceWeight),BlendPhysical(sampleA.Metallic,sampleB.Metallic),BlendPhysical(sampleA.Roughness,sampleB.Roughness),BlendPhysical(sampleA.Transmission,sampleB.Transmission),BlendPhysical(sampleA.Ior,sampleB.Ior));
     }
     private static float BlendPhysical(float a,float b){
         if(a<0)return b;

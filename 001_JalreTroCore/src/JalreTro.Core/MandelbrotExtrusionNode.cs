@@ -7,8 +7,6 @@ public sealed class MandelbrotExtrusionNode(Vector2 cOffset, int iterations, flo
     private readonly int _iterations = Math.Clamp(iterations, 1, 256);
     private readonly float _bailout = MathF.Max(bailout, 2f);
     private readonly float _halfHeight = MathF.Max(halfHeight, .00001f);
-    Vector2 _cOffset = cOffset;
-    Vector3 _color = color;
     public Vector2 COffset { get; } = cOffset;
     public int Iterations => _iterations;
     public float Bailout => _bailout;
@@ -17,7 +15,7 @@ public sealed class MandelbrotExtrusionNode(Vector2 cOffset, int iterations, flo
     public override string Name => "Mandelbrot2DExtrusion";
     public override SdfSample Evaluate(Vector3 p)
     {
-        Vector2 c = new Vector2(p.X, p.Y) + _cOffset, z = Vector2.Zero, dz = Vector2.Zero;
+        Vector2 c = new Vector2(p.X, p.Y) + COffset, z = Vector2.Zero, dz = Vector2.Zero;
         Vector4 trap = new(float.MaxValue);
         int i = 0;
         for (; i < _iterations; i++)
@@ -32,7 +30,7 @@ public sealed class MandelbrotExtrusionNode(Vector2 cOffset, int iterations, flo
         float heightDistance = MathF.Abs(p.Z) - _halfHeight;
         float inside = MathF.Min(MathF.Max(sheetDistance, heightDistance), 0f);
         float outside = new Vector2(MathF.Max(sheetDistance, 0f), MathF.Max(heightDistance, 0f)).Length();
-        return new SdfSample(inside + outside, Vector3.Lerp(_color * .5f, _color * 1.4f, i / (float)_iterations), trap, 0, 1, -1, -1, -1, -1);
+        return new SdfSample(inside + outside, Vector3.Lerp(Color * .5f, Color * 1.4f, i / (float)_iterations), trap, 0, 1, -1, -1, -1, -1);
     }
     private static Vector2 ComplexMultiply(Vector2 a, Vector2 b) => new(a.X * b.X - a.Y * b.Y, a.X * b.Y + a.Y * b.X);
 }

@@ -5,7 +5,7 @@ namespace JalreTro.Core;
 public static class PlaneHullReducer
 {
     public static PlaneHullReduction Build(
-        IReadOnlyList<(Vector3 Point, Vector3 Normal)> rawPlanes,
+        IReadOnlyList<(Vector3 Origin, Vector3 Normal)> rawPlanes,
         Vector3 center,
         bool closed,
         bool reverse,
@@ -16,25 +16,25 @@ public static class PlaneHullReducer
         diagonal = MathF.Max(diagonal, 1e-6f);
 
         // Orient raw supports and remove planes whose outward half-spaces coincide.
-        List<(Vector3 Point, Vector3 Normal, float Offset)> candidates = [];
+        List<(Vector3 Origin, Vector3 Normal, float Offset)> candidates = [];
         var offsetTolerance = diagonal * 1e-5f;
         foreach (var pair in rawPlanes)
         {
             if (pair.Normal.LengthSquared() < 1e-12f) continue;
             var normal = Vector3.Normalize(pair.Normal);
-            var offset = Vector3.Dot(pair.Point, normal);
-            if (closed && Vector3.Dot(center - pair.Point, normal) < 0f)
+            var offset = Vector3.Dot(pair.Origin, normal);
+            if (closed && Vector3.Dot(center - pair.Origin, normal) < 0f)
             {
                 normal = -normal; offset = -offset;
             }
             if (reverse) { normal = -normal; offset = -offset; }
             if (candidates.Any(x => Vector3.Dot(x.Normal, normal) > .99995f && MathF.Abs(x.Offset - offset) < offsetTolerance))
                 continue;
-            candidates.Add((pair.Point, normal, offset));
+            candidates.Add((pair.Origin, normal, offset));
         }
 
         if (candidates.Count <= planeBudget)
-            return new([.. candidates.Select(x => (x.Point, x.Normal))], candidates.Count, false);
+            return new([.. candidates.Select(x => (x.Origin, x.Normal))], candidates.Count, false);
 
         // Greedy farthest-point selection: starting from the first candidate, keep
         // adding the plane whose normal and offset lie farthest from all planes
@@ -59,6 +59,6 @@ public static class PlaneHullReducer
             selected.Add(best); used[best] = true;
         }
 
-        return new([.. selected.Select(i => (candidates[i].Point, candidates[i].Normal))], candidates.Count, true);
+        return new([.. selected.Select(i => (candidates[i].Origin, candidates[i].Normal))], candidates.Count, true);
     }
 }

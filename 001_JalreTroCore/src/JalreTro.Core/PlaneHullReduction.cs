@@ -3,4 +3,4 @@ using System.Numerics;
 
 namespace JalreTro.Core;
 
-public readonly record struct PlaneHullReduction(IReadOnlyList<(Vector3 Normal, Vector3 Point)> Planes, int SourcePlaneCount, bool Reduced);
+public readonly record struct PlaneHullReduction(IReadOnlyList<(Vector3 Origin, Vector3 Normal)> Planes, int SourcePlaneCount, bool Reduced);

@@ -19,13 +19,13 @@ public static class PolyhedronTruncation
         for (int k = j + 1; k < planes.Count; k++)
         {
             // solve the plane intersection
-            var m = Matrix4x4.Invert(new Matrix4x4(
+            var invertible = Matrix4x4.Invert(new Matrix4x4(
                 planes[i].Normal.X, planes[j].Normal.X, planes[k].Normal.X, 0,
                 planes[i].Normal.Y, planes[j].Normal.Y, planes[k].Normal.Y, 0,
                 planes[i].Normal.Z, planes[j].Normal.Z, planes[k].Normal.Z, 0,
                 0, 0, 0, 1), out var inv);
 
-            if (!m) continue;
+            if (!invertible) continue;
 
             var v = Vector3.Transform(
                 new Vector3(-planes[i].Offset, -planes[j].Offset, -planes[k].Offset), inv);
@@ -42,7 +42,7 @@ public static class PolyhedronTruncation
             throw new ArgumentException("Hull does not form a closed convex polyhedron.", nameof(hull));
 
         // for each polyhedron edge, add two truncation corners offset along the edge
-        var roundPlanes = new List<Vector3>();
+        var corners = new List<Vector3>();
 
         for (int i = 0; i < vertices.Count - 1; i++)
         for (int j = i + 1; j < vertices.Count; j++)
@@ -53,10 +53,10 @@ public static class PolyhedronTruncation
                     MathF.Abs(Vector3.Dot(vertices[j], p.Normal) + p.Offset) < 8e-4f) < 2) continue;
 
             // add two truncation corners along the edge
-            roundPlanes.Add(Vector3.Lerp(vertices[i], vertices[j], amount));
-            roundPlanes.Add(Vector3.Lerp(vertices[j], vertices[i], amount));
+            corners.Add(Vector3.Lerp(vertices[i], vertices[j], amount));
+            corners.Add(Vector3.Lerp(vertices[j], vertices[i], amount));
         }
 
-        return new PlaneHullNode(ConvexHullPlanes.FromPoints(roundPlanes, 0.0001f), round, color);
+        return new PlaneHullNode(ConvexHullPlanes.FromPoints(corners, 0.0001f), round, color);
     }
 }

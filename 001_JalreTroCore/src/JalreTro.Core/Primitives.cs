@@ -16,16 +16,16 @@ public sealed class SphereNode : SdfNode
 /// <summary>Exact rounded box.</summary>
 public sealed class BoxNode : SdfNode
 {
-    public BoxNode(Vector3 halfSize, float round, Vector3 color) { _b = Max(Abs(halfSize), 1e-6f); _round = MathF.Max(0, round); Color = color; }
-    private readonly Vector3 _b;
+    public BoxNode(Vector3 halfSize, float round, Vector3 color) { _halfSize = Max(Abs(halfSize), 1e-6f); _round = MathF.Max(0, round); Color = color; }
+    private readonly Vector3 _halfSize;
     private readonly float _round;
-    public Vector3 HalfSize => _b;
+    public Vector3 HalfSize => _halfSize;
     public float Round => _round;
     public Vector3 Color { get; }
     public override string Name => "Box";
     public override SdfSample Evaluate(Vector3 p)
     {
-        var q = Abs(p) - _b; var d = Max(q, 0).Length() + MathF.Min(MathF.Max(q.X, MathF.Max(q.Y, q.Z)), 0) - _round;
+        var q = Abs(p) - _halfSize; var d = Max(q, 0).Length() + MathF.Min(MathF.Max(q.X, MathF.Max(q.Y, q.Z)), 0) - _round;
         return new(d, Color, new(Abs(p), q.Length()), 0, 1);
     }
 }

@@ -214,7 +214,7 @@ public sealed class VolumeNode : SdfNode
 
     private static float ValueNoise(Vector3 p)
     {
-        static float H(float x, float y, float z)
+        static float Hash(float x, float y, float z)
         {
             float n = MathF.Sin(Vector3.Dot(new(x, y, z), new(127.1f, 311.7f, 74.7f))) * 43758.5453f;
             return n - MathF.Floor(n);
@@ -222,10 +222,10 @@ public sealed class VolumeNode : SdfNode
         var i = new Vector3(MathF.Floor(p.X), MathF.Floor(p.Y), MathF.Floor(p.Z));
         var f = p - i;
         f = f * f * (new Vector3(3f) - 2f * f);
-        float c00 = H(i.X, i.Y, i.Z) + (H(i.X + 1, i.Y, i.Z) - H(i.X, i.Y, i.Z)) * f.X;
-        float c10 = H(i.X, i.Y + 1, i.Z) + (H(i.X + 1, i.Y + 1, i.Z) - H(i.X, i.Y + 1, i.Z)) * f.X;
-        float c01 = H(i.X, i.Y, i.Z + 1) + (H(i.X + 1, i.Y, i.Z + 1) - H(i.X, i.Y, i.Z + 1)) * f.X;
-        float c11 = H(i.X, i.Y + 1, i.Z + 1) + (H(i.X + 1, i.Y + 1, i.Z + 1) - H(i.X, i.Y + 1, i.Z + 1)) * f.X;
+        float c00 = Hash(i.X, i.Y, i.Z) + (Hash(i.X + 1, i.Y, i.Z) - Hash(i.X, i.Y, i.Z)) * f.X;
+        float c10 = Hash(i.X, i.Y + 1, i.Z) + (Hash(i.X + 1, i.Y + 1, i.Z) - Hash(i.X, i.Y + 1, i.Z)) * f.X;
+        float c01 = Hash(i.X, i.Y, i.Z + 1) + (Hash(i.X + 1, i.Y, i.Z + 1) - Hash(i.X, i.Y, i.Z + 1)) * f.X;
+        float c11 = Hash(i.X, i.Y + 1, i.Z + 1) + (Hash(i.X + 1, i.Y + 1, i.Z + 1) - Hash(i.X, i.Y + 1, i.Z + 1)) * f.X;
         float c0 = c00 + (c10 - c00) * f.Y, c1 = c01 + (c11 - c01) * f.Y;
         return c0 + (c1 - c0) * f.Z;
     }
