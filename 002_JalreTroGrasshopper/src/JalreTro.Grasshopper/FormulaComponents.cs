@@ -21,11 +21,11 @@ public sealed class FormulaStepComponent : GH_Component
     protected override void RegisterOutputParams(GH_OutputParamManager p){p.AddGenericParameter("Step","S","Ordered formula step",GH_ParamAccess.item);p.AddTextParameter("Description","D","Resolved step kind and range",GH_ParamAccess.item);}    
     protected override void SolveInstance(IGH_DataAccess d)
     {
-        int kind=2,a=0,b=63;Rhino.Geometry.Vector3d va=new(),vb=new();double x=0,y=0,z=0,w=0;bool e=true;
-        if(!d.GetData(0,ref kind)||!d.GetData(1,ref a)||!d.GetData(2,ref b)||!d.GetData(3,ref va)||!d.GetData(4,ref vb)||!d.GetData(5,ref x)||!d.GetData(6,ref y)||!d.GetData(7,ref z)||!d.GetData(8,ref w)||!d.GetData(9,ref e)) return;
+        int kind=2,start=0,end=63;Rhino.Geometry.Vector3d va=new(),vb=new();double x=0,y=0,z=0,w=0;bool e=true;
+        if(!d.GetData(0,ref kind)||!d.GetData(1,ref start)||!d.GetData(2,ref end)||!d.GetData(3,ref va)||!d.GetData(4,ref vb)||!d.GetData(5,ref x)||!d.GetData(6,ref y)||!d.GetData(7,ref z)||!d.GetData(8,ref w)||!d.GetData(9,ref e)) return;
         var kindValue=(FormulaStepKind)Math.Clamp(kind,0,Enum.GetValues<FormulaStepKind>().Length-1);
-        var step=new FormulaStep(kindValue,a,b,ComponentUtil.ToNumerics(va),ComponentUtil.ToNumerics(vb),(float)x,(float)y,(float)z,(float)w,e);
-        d.SetData(0,new global::Grasshopper.Kernel.Types.GH_ObjectWrapper(step));d.SetData(1,$"{kindValue} [{Math.Max(0,a)}..{Math.Max(a,b)}]");
+        var step=new FormulaStep(kindValue,start,end,ComponentUtil.ToNumerics(va),ComponentUtil.ToNumerics(vb),(float)x,(float)y,(float)z,(float)w,e);
+        d.SetData(0,new global::Grasshopper.Kernel.Types.GH_ObjectWrapper(step));d.SetData(1,$"{kindValue} [{Math.Max(0,start)}..{Math.Max(start,end)}]");
     }
 }
 

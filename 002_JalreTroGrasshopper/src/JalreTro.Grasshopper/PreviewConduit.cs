@@ -241,8 +241,7 @@ internal sealed class PreviewConduit : DisplayConduit
         int requested = Math.Max(preview.Width, displayWidth);
         int width = Math.Clamp(requested, 64, 3840);
         int height = Math.Clamp((int)Math.Round(width * displayHeight / (double)displayWidth), 64, 2160);
-        int steps = preview.Steps;
-        RayMarchSettings settings = new RayMarchSettings(width, height, steps, maxDistance, 0.001f) with
+        RayMarchSettings settings = new RayMarchSettings(width, height, preview.Steps, maxDistance, 0.001f) with
         {
             StepScale = preview.StepScale,
             LightDirection = preview.Light, LightColor = preview.LightColor,
@@ -259,10 +258,9 @@ internal sealed class PreviewConduit : DisplayConduit
             return new RenderFrameResult(pixels, width, height, gpuReason);
         int cpuWidth = Math.Clamp(requested, 64, 1920);
         int cpuHeight = Math.Clamp((int)Math.Round(cpuWidth * displayHeight / (double)displayWidth), 48, 1080);
-        int cpuSteps = preview.Steps;
         return new RenderFrameResult(RayMarcher.Render(node, camera, settings with
         {
-            Width = cpuWidth, Height = cpuHeight, MaxSteps = cpuSteps,
+            Width = cpuWidth, Height = cpuHeight, MaxSteps = preview.Steps,
             EnableShadows = true, EnableAmbientOcclusion = true
         }, token), cpuWidth, cpuHeight, $"CPU fallback · {(preview.UseGpu ? gpuReason : "GPU disabled")}");
     }

@@ -10,7 +10,7 @@ using JalreTro.Core;
 
 namespace JalreTro.Grasshopper;
 
-/// <summary>Renders to a GH Bitmap ??no Rhino dialog, no modal popup.</summary>
+/// <summary>Renders to a GH Bitmap — no Rhino dialog, no modal popup.</summary>
 public sealed class RayMarchCaptureComponent : GH_Component
 {
     public RayMarchCaptureComponent()
@@ -88,19 +88,19 @@ public sealed class RayMarchCaptureComponent : GH_Component
         // perspective and orthographic projection and renders exactly the
         // current Rhino view.
         var vp = view.ActiveViewport;
-        if (!vp.GetFrustum(out double l0, out double r0, out double b0, out double t0, out double near, out double far))
+        if (!vp.GetFrustum(out double left, out double right, out double bottom, out double top, out double near, out double far))
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Could not read the active viewport frustum.");
             return;
         }
-        double viewAspect = Math.Max((r0 - l0) / Math.Max(t0 - b0, 1.0e-12), 1.0e-12);
+        double viewAspect = Math.Max((right - left) / Math.Max(top - bottom, 1.0e-12), 1.0e-12);
         if (lockViewAspect) height = Math.Clamp((int)Math.Round(width / viewAspect), 64, 8192);
         double requestedAspect = (double)width / height;
         // An unlocked output aspect that differs from the viewport widens or
         // narrows the frustum around its horizontal center.
         if (!lockViewAspect && Math.Abs(requestedAspect - viewAspect) > 1.0e-9)
         {
-            double l = (l0 + r0) * 0.5; double ch = (t0 - b0) * 0.5 * requestedAspect; l0 = l - ch; r0 = l + ch;
+            double centerX = (left + right) * 0.5; double halfWidth = (top - bottom) * 0.5 * requestedAspect; left = centerX - halfWidth; right = centerX + halfWidth;
         }
         if ((long)width * height > 50_000_000) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Capture is limited to 50 megapixels to protect GPU memory."); return; }
         var cam = new CameraFrame(
@@ -108,8 +108,8 @@ public sealed class RayMarchCaptureComponent : GH_Component
             -ComponentUtil.ToNumerics(vp.CameraZ),
             ComponentUtil.ToNumerics(vp.CameraX),
             ComponentUtil.ToNumerics(vp.CameraY),
-            (float)l0, (float)r0,
-            (float)b0, (float)t0,
+            (float)left, (float)right,
+            (float)bottom, (float)top,
             (float)near,
             (float)far,
             vp.IsParallelProjection);

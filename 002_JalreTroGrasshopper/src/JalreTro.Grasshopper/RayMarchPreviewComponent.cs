@@ -65,7 +65,7 @@ public sealed class RayMarchPreviewComponent : GH_Component
         double coneRatio = 0.65;
         double radius = 0.0; // 0 = automatic from SDF
         bool transparentBackground = true;
-        bool shadows = true;
+        bool useGpu = true;
         Point3d center = Point3d.Origin;
 
         if (!DA.GetData(0, ref input))
@@ -78,7 +78,7 @@ public sealed class RayMarchPreviewComponent : GH_Component
 
         if (!DA.GetData(1, ref enabled) || !DA.GetData(2, ref iterations) ||
             !DA.GetData(3, ref coneRatio) || !DA.GetData(4, ref quality) ||
-            !DA.GetData(5, ref transparentBackground) || !DA.GetData(6, ref shadows))
+            !DA.GetData(5, ref transparentBackground) || !DA.GetData(6, ref useGpu))
             return;
         if (!DA.GetData(7, ref center) || !DA.GetData(8, ref radius)) return;
 
@@ -116,7 +116,7 @@ public sealed class RayMarchPreviewComponent : GH_Component
             display.Metallic, display.Roughness, shading.EnvironmentColor, shading.EnvironmentIntensity,
             shading.ReflectionBounces, display.Transmission, display.Ior, shading.Fog, shading.FogColor,
             shading.Ao, shading.AoRadius, (float)Math.Clamp(coneRatio, 0.05, 1.0),
-            shading.VolumeStep, transparentBackground, shadows, display.Gradient,
+            shading.VolumeStep, transparentBackground, useGpu, display.Gradient,
             center3, radius3);
 
         RayMarchPreviewService.Set(node, settings);

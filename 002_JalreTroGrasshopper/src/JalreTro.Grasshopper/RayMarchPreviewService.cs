@@ -49,7 +49,7 @@ internal static class RayMarchPreviewService
             Clear();
             return;
         }
-        var fingerprint = node is null ? string.Empty : GpuSceneCompiler.Fingerprint(node);
+        var fingerprint = GpuSceneCompiler.Fingerprint(node);
         var nodeChanged = Conduit.Set(node, settings, fingerprint);
         Conduit.Enabled = true;
         // Only repaint the views and the canvas when the previewed node actually changed.
