@@ -214,7 +214,7 @@ public static class RegularStarPolyhedra
             hull.Add(star[vi]);
             float a0 = PositiveAngle(Angle(projected[vi]));
             float a1 = PositiveAngle(Angle(projected[order[(System.Array.IndexOf(order,vi)+1)%5]]));
-            if(a1<=a0) a1 += System.MathF.PI*2;
+            if(a1<=a0) a1 += System.MathF.Tau;
             var hit = hullHits.OrderBy(p=>AngularDistanceWithin(PositiveAngle(Angle(p)),a0,a1)).First();
             int hi=vertices.Count; vertices.Add(origin + u*hit.X + v*hit.Y); hull.Add(hi);
         }
@@ -267,10 +267,10 @@ public static class RegularStarPolyhedra
         distance=invDet*System.Numerics.Vector3.Dot(e2,q); return distance>1e-6f;
     }
     private static float Angle(System.Numerics.Vector2 p) => System.MathF.Atan2(p.Y,p.X);
-    private static float PositiveAngle(float a) => a < 0 ? a + System.MathF.PI*2 : a;
+    private static float PositiveAngle(float a) => a < 0 ? a + System.MathF.Tau : a;
     private static float AngularDistanceWithin(float angle,float start,float end)
     {
-        if(angle<start) angle+=System.MathF.PI*2;
+        if(angle<start) angle+=System.MathF.Tau;
         float mid=(start+end)/2;
         return angle>=start-.0001f && angle<=end+.0001f ? System.MathF.Abs(angle-mid) : 100+System.MathF.Abs(angle-mid);
     }

@@ -14,7 +14,7 @@ public static class RegularPyramid
         var phase = rotationDegrees * MathF.PI / 180;
         for (var i = 0; i < sides; i++)
         {
-            var angle = phase + i * 2 * MathF.PI / sides;
+            var angle = phase + i * MathF.Tau / sides;
             points.Add(new Vector3(radius * MathF.Cos(angle), radius * MathF.Sin(angle), -halfHeight));
         }
         return new PlaneHullNode(ConvexHullPlanes.FromPoints(points, 0.0001f), round, color);
@@ -30,7 +30,7 @@ public static class RegularBipyramid
         var phase = rotationDegrees * MathF.PI / 180;
         for (var i = 0; i < sides; i++)
         {
-            var angle = phase + i * 2 * MathF.PI / sides;
+            var angle = phase + i * MathF.Tau / sides;
             points.Add(new Vector3(radius * MathF.Cos(angle), radius * MathF.Sin(angle), 0));
         }
         return new PlaneHullNode(ConvexHullPlanes.FromPoints(points, 0.0001f), round, color);
