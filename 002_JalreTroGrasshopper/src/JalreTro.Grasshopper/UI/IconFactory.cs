@@ -141,7 +141,7 @@ internal static class IconFactory
                     case ComponentIcon.PointHull:
                         for (var i = 0; i < 5; i++)
                         {
-                            var p = Polar(12, 12, 7, -Math.PI / 2 + i * Math.PI * 2 / 5);
+                            var p = Polar(12, 12, 7, -Math.PI / 2 + i * Math.Tau / 5);
                             g.FillEllipse(spark, p.X - 1.7f, p.Y - 1.7f, 3.4f, 3.4f);
                             g.DrawLine(detail, 12, 12, p.X, p.Y);
                         }
@@ -199,9 +199,9 @@ internal static class IconFactory
                     case ComponentIcon.KeplerPoinsot:
                         for (var i = 0; i < 5; i++)
                         {
-                            var a = Polar(12, 12, 3, -Math.PI / 2 + i * Math.PI * 2 / 5);
-                            var b = Polar(12, 12, 9, -Math.PI / 2 + (i + 0.5) * Math.PI * 2 / 5);
-                            var c = Polar(12, 12, 3, -Math.PI / 2 + (i + 1) * Math.PI * 2 / 5);
+                            var a = Polar(12, 12, 3, -Math.PI / 2 + i * Math.Tau / 5);
+                            var b = Polar(12, 12, 9, -Math.PI / 2 + (i + 0.5) * Math.Tau / 5);
+                            var c = Polar(12, 12, 3, -Math.PI / 2 + (i + 1) * Math.Tau / 5);
                             g.FillPolygon(i % 2 == 0 ? fill : spark, new[] { a, b, c });
                             g.DrawLine(detail, a, b);
                         }
@@ -233,7 +233,7 @@ internal static class IconFactory
                     case ComponentIcon.GreatStellatedDodeca:
                         for (var i = 0; i < 5; i++)
                         {
-                            var a = i * Math.PI * 2 / 5 - 0.6;
+                            var a = i * Math.Tau / 5 - 0.6;
                             g.FillPolygon(i % 2 == 0 ? fill : spark, new[] { new PointF(10, 14), Polar(10, 14, 8, a), Polar(10, 14, 8, a + .5) });
                             g.DrawLine(shape, new PointF(10, 14), Polar(10, 14, 8, a));
                         }
@@ -256,7 +256,7 @@ internal static class IconFactory
                     case ComponentIcon.DodecaFaceSpikes:
                         for (var i = 0; i < 5; i++)
                         {
-                            var a = -Math.PI / 2 + i * Math.PI * 2 / 5;
+                            var a = -Math.PI / 2 + i * Math.Tau / 5;
                             g.FillPolygon(i % 2 == 0 ? fill : spark, new[] { new PointF(12, 13), Polar(12, 13, 8, a - .35), Polar(12, 13, 8, a + .35) });
                             g.DrawLine(detail, new PointF(12, 13), Polar(12, 13, 8, a));
                         }
@@ -380,7 +380,7 @@ internal static class IconFactory
                         g.DrawPolygon(shape, new[] { new PointF(12, 4), new PointF(20, 10), new PointF(16, 20), new PointF(7, 20), new PointF(4, 10) });
                         g.DrawPolygon(detail, new[] { new PointF(12, 7), new PointF(17, 11), new PointF(15, 17), new PointF(9, 17), new PointF(7, 11) });
                         for (var i = 0; i < 5; i++)
-                            g.DrawLine(detail, Polar(12, 12, 8, -Math.PI / 2 + i * Math.PI * 2 / 5), Polar(12, 12, 5, -Math.PI / 2 + (i + .5) * Math.PI * 2 / 5));
+                            g.DrawLine(detail, Polar(12, 12, 8, -Math.PI / 2 + i * Math.Tau / 5), Polar(12, 12, 5, -Math.PI / 2 + (i + .5) * Math.Tau / 5));
                         break;
                     case ComponentIcon.Superquadric:
                         g.FillPolygon(fill, new[] { new PointF(6, 8), new PointF(12, 4), new PointF(19, 8), new PointF(18, 17), new PointF(11, 21), new PointF(5, 16) });
