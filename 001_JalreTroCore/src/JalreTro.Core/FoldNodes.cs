@@ -11,7 +11,7 @@ public sealed class MultiPlaneFoldNode:SdfNode{readonly int _iterations;
  public override string Name=>"MultiPlaneFold("+Child.Name+")";
  public override SdfSample Evaluate(Vector3 p){var original=p;float scale=1;var transform=Transform;int iterations=transform.IsIdentity?1:_iterations;for(int iteration=0;iteration<iterations;iteration++){
   for(int pass=0;pass<ResolvePasses;pass++){bool moved=false;foreach(var plane in Planes){float d=Vector3.Dot(p-plane.Origin,plane.Normal);if(!(d>=-1e-6f)){p-=2*d*plane.Normal;moved=true;}}if(!moved)break;}
-  transform=Transform;p=transform.Apply(p-Center,iteration,out float s)+Center;scale*=s;}
+  p=transform.Apply(p-Center,iteration,out float s)+Center;scale*=s;}
  var sample=Child.Evaluate(p);float distance=sample.Distance/MathF.Max(scale,1e-8f);
  if(Contain)foreach(var plane in Planes)distance=MathF.Max(distance,-Vector3.Dot(original-plane.Origin,plane.Normal));
  return sample with{Distance=distance};
